@@ -1,0 +1,13 @@
+namespace FfbDoctor.Core.Games;
+
+/// <summary>
+/// InMvpScope marks whether the game is within the current supported set.
+/// </summary>
+public sealed record GameInfo(
+    GameId Id,
+    string Key,
+    string DisplayName,
+    string? SteamAppId,
+    IReadOnlyList<string> ProcessNames,
+    string? SharedMemoryPrefix,
+    bool InMvpScope);
