@@ -593,7 +593,7 @@ public sealed class BridgeHost
 
         return KnownGames.All
             .Where(g => g.InMvpScope)
-            .OrderBy(g => g.Id is GameId.IRacing ? 0 : g.Id is GameId.AssettoCorsa ? 1 : 2)
+            .OrderBy(g => g.Id is GameId.IRacing ? 0 : g.Id is GameId.Ac1 ? 1 : 2)
             .Select(g => new GameState(g.Key, g.DisplayName, installed.Contains(g.SteamAppId), running.Contains(g.Key)))
             .ToList();
     }

@@ -3,13 +3,21 @@ using FfbDoctor.Core;
 
 namespace FfbDoctor.Bridge;
 
+/// <summary>
+/// One AI answer as AiService builds it: the text, the issues in the order the site ranked them,
+/// where it ran, the month's count and a note; a refusal is an empty text with its sentence as note.
+/// </summary>
 public sealed record AiAnswer(
-    string Id,
-    string Kind,
-    string Question,
     string Text,
-    string CreatedAt,
-    AiState Ai);
+    IReadOnlyList<string> IssuesOrdered,
+    AiSource Source,
+    int UsedThisMonth,
+    bool Cached,
+    string Note);
+
+/// <summary>Where an answer came from; Unavailable when none came.</summary>
+[JsonConverter(typeof(JsonStringEnumConverter<AiSource>))]
+public enum AiSource { Unavailable, Local, Online }
 
 public sealed record UpdateNotice(string Version, string ReleaseDate);
 

@@ -96,6 +96,7 @@ public sealed class LiveAudits {
             ["pitHousePreset"] = snapshot.PitHousePreset?.Name ?? "not read",
             ["capturedAt"] = snapshot.TakenAt.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture),
             ["sourcesRead"] = snapshot.Settings.Select(s => s.Source.Location).Distinct(StringComparer.OrdinalIgnoreCase).Count(),
+            ["score"] = score,
             ["previousScore"] = comparison.PreviousScore,
             ["layers"] = layers.DeepClone(),
             ["layerStatus"] = LayerStatus(snapshot, audit),
@@ -182,11 +183,11 @@ public sealed class LiveAudits {
     private static string Severity(FfbDoctor.Core.Rules.Severity severity) => severity.ToString().ToLowerInvariant();
 
     private static string SourceKindId(SourceKind kind) => kind switch {
-        SourceKind.Pithouse => "pithouse",
-        SourceKind.AcSdkCatalog => "sdk",
-        SourceKind.GameSharedMemory => "sharedMemory",
-        SourceKind.GameProcess => "process",
-        SourceKind.Bridge => "fanatec",
+        SourceKind.PitHousePreset => "pithouse",
+        SourceKind.Sdk => "sdk",
+        SourceKind.SharedMemory => "sharedMemory",
+        SourceKind.Session => "process",
+        SourceKind.FanatecApp => "fanatec",
         _ => "file",
     };
 }

@@ -92,7 +92,7 @@ public sealed class CaptureBundle : IDisposable
             Description: source.Description,
             Path: _redactor.Redact(source.Root),
             Exists: result.Exists,
-            Mode: source.Mode == CollectionMode.Contents ? "contents" : "listing",
+            Mode: source.Mode == CaptureMode.Contents ? "contents" : "listing",
             FilesCaptured: filesAdded,
             BytesCaptured: bytesAdded,
             FilesSkipped: result.Skipped.Count,
@@ -102,7 +102,7 @@ public sealed class CaptureBundle : IDisposable
         // unpacking the bundle.
         if (result.Exists)
         {
-            var summary = source.Mode == CollectionMode.Contents
+            var summary = source.Mode == CaptureMode.Contents
                 ? $"{filesAdded} file(s), {FileCollector.FormatBytes(bytesAdded)}" +
                   (result.Skipped.Count > 0 ? $", {result.Skipped.Count} skipped" : string.Empty)
                 : "listing only";

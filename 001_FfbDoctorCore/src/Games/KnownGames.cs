@@ -16,7 +16,7 @@ public static class KnownGames
         SteamAppId: "244210",
         ProcessNames: ["acs", "acs_x86"],
         SharedMemoryPrefix: AcpmfPrefix,
-        RawFfbStreamed: true);
+        InMvpScope: true);
 
     /// <summary>
     /// Shared-memory prefix published as Local\acpmf_* by AC1, Rally and Competizione.
@@ -36,7 +36,7 @@ public static class KnownGames
         SteamAppId: "3058630",
         ProcessNames: ["AssettoCorsaEVO"],
         SharedMemoryPrefix: @"Local\acevo_pmf_",
-        RawFfbStreamed: true);
+        InMvpScope: true);
 
     public static GameInfo AcRally { get; } = new(
         GameId.AcRally,
@@ -45,7 +45,7 @@ public static class KnownGames
         SteamAppId: "3917090",
         ProcessNames: ["acr", "acr-Win64-Shipping"],
         SharedMemoryPrefix: AcpmfPrefix,
-        RawFfbStreamed: true);
+        InMvpScope: true);
 
     public static GameInfo Acc { get; } = new(
         GameId.Acc,
@@ -55,7 +55,7 @@ public static class KnownGames
         // Match either process name.
         ProcessNames: ["acc", "AC2-Win64-Shipping"],
         SharedMemoryPrefix: AcpmfPrefix,
-        RawFfbStreamed: false);
+        InMvpScope: false);
 
     public static IReadOnlyList<GameInfo> All { get; } = [Ac1, AcEvo, AcRally, Acc];
 

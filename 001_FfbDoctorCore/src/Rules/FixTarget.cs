@@ -75,7 +75,7 @@ public static class FixTargets
         ArgumentNullException.ThrowIfNull(action);
 
         var source = setting.Source;
-        if (source.Kind == SettingSourceKind.Ini
+        if (source.Kind == SourceKind.File
             && !string.IsNullOrEmpty(source.Section)
             && !setting.IsDefault)
         {

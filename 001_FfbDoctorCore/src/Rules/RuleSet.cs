@@ -212,7 +212,7 @@ public sealed class RuleSet(IReadOnlyList<Rule> rules)
                 {
                     throw new RuleException($"{source}: {path}.remove must be section, not '{Scalar(remove)}'.");
                 }
-                actions.Add(new FixAction(id, null, Remove: true));
+                actions.Add(new FixAction(id, null, RemoveSection: true));
                 continue;
             }
 
@@ -227,7 +227,7 @@ public sealed class RuleSet(IReadOnlyList<Rule> rules)
             {
                 throw new RuleException($"{source}: {path}.set must be a plain value on one line, not '{value}'.");
             }
-            actions.Add(new FixAction(id, value, Remove: false));
+            actions.Add(new FixAction(id, value, RemoveSection: false));
         }
 
         return actions;

@@ -14,6 +14,15 @@ public enum SourceKind
 
     /// <summary>A game's own config file.</summary>
     File,
+
+    /// <summary>The MOZA SDK, asked live.</summary>
+    Sdk,
+
+    /// <summary>A shared-memory recording of a drive.</summary>
+    SharedMemory,
+
+    /// <summary>A drive recorded by FFB Doctor.</summary>
+    Session,
 }
 
 /// <summary>

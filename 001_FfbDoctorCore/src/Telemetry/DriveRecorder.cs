@@ -135,6 +135,76 @@ public sealed partial class DriveRecorder : IDisposable
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
+    /// <summary>
+    /// The recording thread: waits for the game's blocks, then polls them until Stop or a limit.
+    /// </summary>
+    private void Run()
+    {
+        ISharedMemoryView? physics = null, graphics = null, statik = null;
+        try
+        {
+            using var resolution = TimerResolution.OneMillisecond();
+            var waited = Stopwatch.StartNew();
+            // The game publishes its blocks only once it runs; until then the drive waits for it.
+            while (!_stopRequested && (physics = _open(_prefix + "physics")) is null)
+            {
+                Publish(false);
+                waited.Restart();
+                while (!_stopRequested && waited.Elapsed < _limits.OpenRetry) Thread.Sleep(20);
+            }
+            if (physics is null) return;
+            graphics = _open(_prefix + "graphics");
+            statik = _open(_prefix + "static");
+
+            _startedUtc = DateTime.UtcNow;
+            var clock = Stopwatch.StartNew();
+            var physicsBuffer = new byte[physics.Size];
+            var graphicsBuffer = graphics is null ? null : new byte[graphics.Size];
+            var staticBuffer = statik is null ? null : new byte[statik.Size];
+            byte[]? lastGraphics = null;
+            var nextGraphics = TimeSpan.Zero;
+            var nextStatic = TimeSpan.Zero;
+            var nextStatus = TimeSpan.Zero;
+            while (!_stopRequested && !_capped)
+            {
+                var ticks = clock.ElapsedTicks;
+                var elapsed = clock.Elapsed;
+                physics.Read(physicsBuffer);
+                RecordPhysics(ticks, physicsBuffer);
+                if (graphics is not null && elapsed >= nextGraphics)
+                {
+                    lastGraphics = RecordOther(graphics, graphicsBuffer!, lastGraphics, ticks);
+                    nextGraphics = elapsed + GraphicsInterval;
+                }
+                if (statik is not null && elapsed >= nextStatic)
+                {
+                    _lastStatic = RecordOther(statik, staticBuffer!, _lastStatic, ticks);
+                    nextStatic = elapsed + StaticInterval;
+                }
+
+                _polls++;
+                _recordedSeconds = clock.Elapsed.TotalSeconds;
+                CheckLimits(clock.Elapsed);
+                if (clock.Elapsed >= nextStatus)
+                {
+                    Publish(true);
+                    nextStatus = clock.Elapsed + _limits.StatusInterval;
+                }
+
+                Thread.Sleep(_limits.PollInterval);
+            }
+
+            // The last word: a limit's message, or the figures at the moment Stop was pressed.
+            Publish(true);
+        }
+        finally
+        {
+            physics?.Dispose();
+            graphics?.Dispose();
+            statik?.Dispose();
+        }
+    }
+
     private void RecordPhysics(long ticks, byte[] buffer)
     {
         // Physics is cut to PhysicsStoredBytes, so the layout offsets read below must fall inside

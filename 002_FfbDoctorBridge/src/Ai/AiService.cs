@@ -241,7 +241,7 @@ public sealed class AiService
 
         using HttpRequestMessage request = new(HttpMethod.Post, new Uri(_site, "account/ai"));
         request.Headers.TryAddWithoutValidation("X-Device-Token", _deviceToken());
-        request.Content = JsonContent.Create(new JsonObject { ["kind"] = kind, ["question"] = question, ["context"] = context });
+        request.Content = JsonContent.Create(new JsonObject { ["kind"] = kind, ["question"] = question, ["context"] = AiContext.Trim(context!) });
 
         HttpClient http = _http();
         HttpResponseMessage response;

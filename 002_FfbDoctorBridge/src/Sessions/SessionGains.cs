@@ -54,8 +54,8 @@ public static class SessionGains
         // game with no gain of its own.
         if (own?.Number is not { } number || number <= 0)
         {
-            return new(Id: null, Name: "FFB gain in the game's menu", Display: null,
-              advice.Factor, Value: null, advice.TargetClippingPct, advice.Note);
+            return new(SettingId: null, Name: "FFB gain in the game's menu", Current: null,
+              advice.Factor, Suggested: null, advice.TargetClippingPct, advice.Note);
         }
 
         var value = own.Number!.Value;

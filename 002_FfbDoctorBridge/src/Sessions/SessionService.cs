@@ -89,6 +89,46 @@ public sealed class SessionService
         }
     }
 
+    /// <summary>Stops the drive being recorded, measures and keeps it, and returns it.</summary>
+    public RecordedSession Stop()
+    {
+        lock (_gate)
+        {
+            var active = _active ?? throw new BridgeException("No drive is being recorded.");
+            try
+            {
+                var metrics = active.Recorder.Stop();
+                var notes = new List<string>();
+                try
+                {
+                    active.Recorder.SaveBundle(ZipPath(active.Id));
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
+                {
+                    TryDelete(ZipPath(active.Id));
+                    notes.Add(RawNotSavedNote + " " + Plain(e) + ".");
+                }
+
+                // The gains were read when the drive was armed; a reader still busy after GainsWait
+                // leaves the drive without them rather than holding up the result.
+                var gains = active.Gains.Wait(GainsWait) && active.Gains.IsCompletedSuccessfully
+                    ? active.Gains.Result
+                    : Array.Empty<Setting>();
+                var session = Build(active.Id, active.Game, active.Recorder.Status.StartedUtc ?? active.ArmedUtc, metrics, gains);
+                session = session with { Notes = [.. session.Notes, .. notes] };
+                File.WriteAllText(JsonPath(active.Id), JsonSerializer.Serialize(session, Json));
+                Prune();
+                return session;
+            }
+            finally
+            {
+                active.Recorder.Dispose();
+                _active = null;
+                Publish(SessionStatus.Idle);
+            }
+        }
+    }
+
     /// <summary>The drives on disk, newest first; a jsond that no longer reads is left on disk and skipped.</summary>
     public IReadOnlyList<RecordedSession> List()
     {

@@ -174,6 +174,38 @@ public sealed partial class UpdateChecker : IDisposable
       && url.IsDefaultPort
       && string.IsNullOrEmpty(url.UserInfo);
 
+    /// <summary>The manifest on offer, or null when the site could not be asked or said nothing readable.</summary>
+    private async Task<UpdateManifest?> FetchAsync(CancellationToken ct)
+    {
+        try
+        {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(_timeout);
+            using var response = await _http.GetAsync(ManifestUrl, HttpCompletionOption.ResponseHeadersRead, timeout.Token)
+                .ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
+            {
+                return null;
+            }
+
+            // One byte past the limit is read, so an oversized page is seen as such and refused.
+            await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token).ConfigureAwait(false);
+            var buffer = new byte[UpdateManifest.MaxBytes + 1];
+            var read = 0;
+            int got;
+            while (read < buffer.Length && (got = await stream.ReadAsync(buffer.AsMemory(read), timeout.Token).ConfigureAwait(false)) > 0)
+            {
+                read += got;
+            }
+
+            return UpdateManifest.Parse(buffer.AsSpan(0, read));
+        }
+        catch (Exception error) when (error is HttpRequestException or OperationCanceledException or IOException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>
     /// Fire and forget: the timer callback cannot await, and CheckAsync returns early after
     /// Dispose.
