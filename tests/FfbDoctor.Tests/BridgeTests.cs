@@ -1,0 +1,44 @@
+using System.Text.Json.Nodes;
+
+namespace FfbDoctor.Tests;
+
+public class BridgeTests
+{
+    [Fact]
+    public async Task The_bridge_answers_lines_of_json_and_turns_bad_ones_into_errors()
+    {
+        TestHome.Fresh();
+        var bridge = new TestBridge();
+
+        var state = await bridge.Call("getAppState");
+        Assert.Equal(BridgeHostVersion, state["version"]!.GetValue<string>());
+        Assert.Equal(["ac1", "acevo", "acrally"], state["games"]!.AsArray().Select(g => g!["id"]!.GetValue<string>()));
+        Assert.True(state["unlocked"]!.GetValue<bool>());
+        Assert.Equal("signedOut", state["account"]!["status"]!.GetValue<string>());
+
+        var unknown = JsonNode.Parse(await bridge.Host.HandleAsync("{\"id\":\"a1\",\"method\":\"brew\"}"))!;
+        Assert.Equal(("a1", false, "Unknown method 'brew'."), (unknown["id"]!.GetValue<string>(), unknown["ok"]!.GetValue<bool>(), unknown["error"]!.GetValue<string>()));
+
+        var broken = JsonNode.Parse(await bridge.Host.HandleAsync("{\"id\": 3, \"method\""))!;
+        Assert.False(broken["ok"]!.GetValue<bool>());
+        Assert.Null(broken["id"]);
+        Assert.Equal("Missing game.", await bridge.Refusal("runAudit"));
+        Assert.Equal("Unknown game 'acc'.", await bridge.Refusal("runAudit", new { game = "acc" }));
+    }
+
+    private static string BridgeHostVersion => FfbDoctor.Bridge.BridgeHost.Version;
+
+    [Fact]
+    public async Task Without_live_audits_each_game_in_scope_answers_with_its_sample()
+    {
+        var bridge = new TestBridge(live: false);
+        foreach (var game in new[] { "ac1", "acevo", "acrally" })
+        {
+            var audit = await bridge.Call("getSnapshot", new { game });
+            Assert.Equal(("sample", game), (audit["dataSource"]!.GetValue<string>(), audit["game"]!["id"]!.GetValue<string>()));
+            Assert.Equal(7, audit["layerStatus"]!.AsObject().Count);
+        }
+
+        Assert.Equal("Fixes need a real audit, not the sample.", await bridge.Refusal("applyFix", new { game = "ac1", findingId = "ac1-curve-twice" }));
+    }
+}
