@@ -22,6 +22,10 @@ public class BridgeTests
         var broken = JsonNode.Parse(await bridge.Host.HandleAsync("{\"id\": 3, \"method\""))!;
         Assert.False(broken["ok"]!.GetValue<bool>());
         Assert.Null(broken["id"]);
+        // An expected failure goes to the support log, with the profile folder taken out.
+        var log = File.ReadAllText(Directory.GetFiles(FfbDoctor.Bridge.Diagnostics.AppLog.Default.Folder).Single());
+        Assert.Contains("ERROR bridge (no method)", log);
+        Assert.Equal("%USERPROFILE%/.local/share/FFB Doctor/logs", FfbDoctor.Bridge.Diagnostics.AppLog.Default.FolderForDisplay);
         Assert.Equal("Missing game.", await bridge.Refusal("runAudit"));
         Assert.Equal("Unknown game 'acc'.", await bridge.Refusal("runAudit", new { game = "acc" }));
     }

@@ -38,7 +38,10 @@ public sealed class TestBridge : IDesktopServices
             captureFolder: () => Path.Combine(TestHome.Root, "Captures"),
             live: live ? samples => new LiveAudits(Snapshot, rules, new AuditHistory(AuditHistory.DefaultPath()), samples.Layers) : null,
             fixes: new FixService(Audit, rules, FixService.DefaultFolder(), processes),
-            sessions: sessions);
+            sessions: sessions)
+        {
+            Log = FfbDoctor.Bridge.Diagnostics.AppLog.Default,
+        };
     }
 
     /// <summary>One request as the shell sends it; the whole response comes back.</summary>
