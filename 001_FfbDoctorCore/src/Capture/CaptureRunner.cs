@@ -151,6 +151,15 @@ public sealed class CaptureRunner
 
         log.Info(string.Empty);
         log.Info("Review the zip before sharing it: logs and configs can contain your Steam or player name.");
+        // A cancelled capture ends as failed, and leaves no zip without its manifest behind.
+        if (cancellationToken.IsCancellationRequested)
+        {
+            bundle.Dispose();
+            File.Delete(zipPath);
+            cancellationToken.ThrowIfCancellationRequested();
+        }
+
+
         // Finish runs last so the log written so far, including warnings from every stage, can go
         // into the bundle.
         bundle.Finish(log);

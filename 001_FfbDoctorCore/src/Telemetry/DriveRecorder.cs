@@ -88,8 +88,7 @@ public sealed partial class DriveRecorder : IDisposable
         _accumulator.Complete();
         var (car, track) = CarAndTrack();
         _status = _status with { State = "stopped" };
-        return SessionAnalysis.Measure(_accumulator, _game, car, track,
-            Math.Round(_recordedSeconds, 3), _limits.PollInterval.TotalMilliseconds);
+        return SessionAnalysis.Measure(_accumulator, _game, car, track, Math.Round(_recordedSeconds, 3));
     }
 
     /// <summary>

@@ -98,6 +98,13 @@ public sealed class SessionService
             try
             {
                 var metrics = active.Recorder.Stop();
+                // A drive with nothing measured says so and is not kept: it would stand in the
+                // next audit as a drive of 0 minutes.
+                if (metrics.DrivingSeconds <= 0)
+                {
+                    return Build(active.Id, active.Game, active.ArmedUtc, metrics, Array.Empty<Setting>());
+                }
+
                 var notes = new List<string>();
                 try
                 {
