@@ -61,16 +61,15 @@ AppLog.Default.Info("FFB Doctor bridge " + version + " started");
 updates.Start();
 _ = account.RefreshAsync(force: false);
 
-// Requests are answered as they come, so a slow audit does not hold up a cancel.
-var pending = new List<Task>();
+// Requests are answered in the order they come; the long jobs (capture, sign-in, a drive) run
+// in the background and report through events.
 while (await Console.In.ReadLineAsync() is { } line)
 {
     if (line.Length > 0)
     {
-        pending.Add(Task.Run(async () => Post(await host.HandleAsync(line))));
+        Post(await host.HandleAsync(line));
     }
 }
 
-await Task.WhenAll(pending);
 updates.Dispose();
 await usage.DisposeAsync();
