@@ -1,11 +1,8 @@
-using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using FfbDoctor.Bridge;
 using FfbDoctor.Core.Capture;
-using FfbDoctor.Core.Moza;
 using FfbDoctor.Core.Telemetry;
 using FfbDoctor.GameStub;
 
@@ -21,10 +18,10 @@ public class CaptureTests
         TestHome.Write("Documents/Assetto Corsa/cfg/ff_post_process.ini", "[HEADER]\nENABLED=1\nTYPE=LUT\n");
         var input = TestHome.Write(".local/share/acr/Saved/Config/Windows/Input.ini", "[/script/dmengine.dminputsettings]\nForceFeedbackMultiplier=1.2\n");
         TestHome.Write("Documents/MOZA Pit House/Presets/Assetto Corsa.json", """{"ffbStrength":70,"damper":20}""");
-        var bridge = new CaptureBridge();
+        var bridge = new TestBridge();
 
         Assert.True((bool)(await bridge.Call("startCapture", new { label = "support" }))["started"]!);
-        var events = await bridge.UntilEnd();
+        var events = await bridge.Captured(e => (string?)e["type"] is "done" or "failed");
 
         var end = events[^1];
         Assert.Equal("done", (string?)end["type"]);
@@ -60,7 +57,7 @@ public class CaptureTests
 
         Assert.True((bool)(await bridge.Call("revealPath", new { path = zipPath }))["ok"]!);
         Assert.False((bool)(await bridge.Call("revealPath", new { path = input }))["ok"]!);
-        Assert.Equal([zipPath], bridge.Revealed);
+        Assert.Equal([zipPath], bridge.Opened);
     }
 
     [Fact]
@@ -69,17 +66,17 @@ public class CaptureTests
         TestHome.Fresh();
         // A game standing in the pits, so the capture reaches its countdown to recording.
         var game = new ScriptedDrive([new DriveSegment(60, 0, 0)], "ks_mazda_mx5_cup", "magione");
-        var bridge = new CaptureBridge(game.Open);
+        var bridge = new TestBridge(openView: game.Open);
 
         await bridge.Call("startCapture", new { sharedMemory = true, seconds = 5, delay = 60 });
-        await bridge.Until(e => ((string?)e["line"])?.StartsWith("Recording starts in", StringComparison.Ordinal) == true);
+        await bridge.Captured(e => ((string?)e["line"])?.StartsWith("Recording starts in", StringComparison.Ordinal) == true);
         Assert.True((bool)(await bridge.Call("cancelCapture"))["cancelled"]!);
 
-        var end = (await bridge.UntilEnd())[^1];
+        var end = (await bridge.Captured(e => (string?)e["type"] is "done" or "failed"))[^1];
         Assert.Equal("failed", (string?)end["type"]);
         Assert.False((bool)(await bridge.Call("cancelCapture"))["cancelled"]!);
         // Nothing half-written is left for someone to send.
-        Assert.Empty(Directory.GetFiles(CaptureBridge.Folder));
+        Assert.Empty(Directory.GetFiles(TestBridge.CaptureFolder));
     }
 
     [Fact]
@@ -121,62 +118,5 @@ public class CaptureTests
 
         var missing = FileCollector.Collect(source with { Root = Path.Combine(root, "gone") });
         Assert.Equal((false, null, 0), (missing.Exists, missing.Listing, missing.Files.Count));
-    }
-
-    /// <summary>
-    /// BridgeHost without the account service, its capture built as Program.cs builds it, saving
-    /// into the made-up home; records what the shell is asked to reveal.
-    /// </summary>
-    private sealed class CaptureBridge : IDesktopServices
-    {
-        private readonly BridgeHost _host;
-        private readonly ConcurrentQueue<JsonObject> _events = new();
-
-        public CaptureBridge(Func<string, ISharedMemoryView?>? openView = null)
-        {
-            var dumper = new PitHouseMozaSdkDumper();
-            var deps = CaptureDependencies.ForThisMachine("test", dumper, [Path.Combine(TestHome.Root, "no-sdk")]);
-            _host = new BridgeHost(this, line => _events.Enqueue(JsonNode.Parse(line)!.AsObject()),
-                () => new CaptureRunner(openView is null ? deps : deps with { OpenSharedMemory = openView }),
-                games: () => [], captureFolder: () => Folder);
-        }
-
-        public static string Folder => Path.Combine(TestHome.Root, "Documents", "FFB Doctor", "Captures");
-
-        public List<string> Revealed { get; } = [];
-
-        public async Task<JsonNode> Call(string method, object? parameters = null)
-        {
-            var request = new JsonObject { ["id"] = 1, ["method"] = method, ["params"] = JsonSerializer.SerializeToNode(parameters) };
-            var response = JsonNode.Parse(await _host.HandleAsync(request.ToJsonString()))!;
-            Assert.True((bool)response["ok"]!, (string?)response["error"]);
-            return response["result"]!;
-        }
-
-        /// <summary>The capture events' payloads up to the first that <paramref name="last"/> matches.</summary>
-        public async Task<List<JsonNode>> Until(Func<JsonNode, bool> last)
-        {
-            var seen = new List<JsonNode>();
-            var deadline = DateTime.UtcNow.AddSeconds(60);
-            while (DateTime.UtcNow < deadline)
-            {
-                while (_events.TryDequeue(out var e))
-                {
-                    Assert.Equal("capture", (string?)e["evt"]);
-                    seen.Add(e["payload"]!);
-                    if (last(seen[^1])) return seen;
-                }
-
-                await Task.Delay(20);
-            }
-
-            throw new TimeoutException("The capture did not get there: " + string.Join(" | ", seen.Select(s => s.ToJsonString())));
-        }
-
-        public Task<List<JsonNode>> UntilEnd() => Until(e => (string?)e["type"] is "done" or "failed");
-
-        public Task<string?> PickFolderAsync(string title) => Task.FromResult<string?>(null);
-        public void Reveal(string path) => Revealed.Add(path);
-        public void OpenUrl(Uri url) { }
     }
 }

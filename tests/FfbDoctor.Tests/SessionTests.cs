@@ -1,13 +1,8 @@
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using FfbDoctor.Bridge;
 using FfbDoctor.Bridge.Sessions;
-using FfbDoctor.Core.Games;
-using FfbDoctor.Core.Moza;
-using FfbDoctor.Core.Rules;
-using FfbDoctor.Core.Snapshot;
 using FfbDoctor.Core.Telemetry;
 using FfbDoctor.GameStub;
 
@@ -35,24 +30,9 @@ public sealed class SessionTests
         // Out of the pits, then 0.8 of 2 s driven at the limit, once each way; the peak is 0.99.
         DriveSegment[] lap = [new(0.2, 0, 0), new(0.8, 140, 0.6f), new(0.4, 185, 0.99f), new(0.4, 90, -0.985f), new(0.4, 60, 0.45f)];
         var game = new ScriptedDrive(lap, "ks_mazda_mx5_cup", "magione");
-        var events = new ConcurrentQueue<string>();
-
         // Joined as Program.cs joins them, with the game's pages from the stand-in and no account service.
-        var machine = new MachineSnapshots(new PitHouseMozaSdkDumper(), []);
-        var rules = RuleSet.LoadEmbedded();
-        SessionService? sessions = null;
-        SettingsSnapshot Snapshot(GameId id) => sessions!.WithLatestDrive(machine.Take(id), DateTimeOffset.Now);
-        sessions = new SessionService(settingsAtStart: g => LiveAudits.Audit(Snapshot, rules, g).Snapshot.Settings,
-            openView: game.Open, limits: new DriveLimits { StatusInterval = TimeSpan.FromMilliseconds(100) });
-        var host = new BridgeHost(new DesktopServices(), events.Enqueue, () => throw new InvalidOperationException("no capture here"),
-            games: () => [], live: samples => new LiveAudits(Snapshot, rules, new AuditHistory(AuditHistory.DefaultPath()), samples.Layers),
-            sessions: sessions);
-        async Task<JsonNode> Call(string method, string args)
-        {
-            var answer = JsonNode.Parse(await host.HandleAsync($$"""{"id":7,"method":"{{method}}","params":{{args}}}"""))!;
-            Assert.True((bool)answer["ok"]!, (string?)answer["error"]);
-            return answer["result"]!;
-        }
+        var bridge = new TestBridge(openView: game.Open, limits: new DriveLimits { StatusInterval = TimeSpan.FromMilliseconds(100) });
+        Task<JsonNode> Call(string method, string args) => bridge.Call(method, JsonNode.Parse(args));
         static string[] Gaps(JsonNode audit) => [.. audit["gaps"]!.AsArray().Select(g => (string)g!)];
         const string NoDrive = "no drive of this game was recorded";
 
@@ -66,7 +46,7 @@ public sealed class SessionTests
         var live = await Call("getSessionStatus", "{}");
         Assert.Equal("recording", (string?)live["state"]);
         Assert.True((double)live["drivingSeconds"]! > 1);
-        Assert.Contains(events, e => e.Contains("\"evt\":\"session\"", StringComparison.Ordinal) && e.Contains("\"state\":\"recording\"", StringComparison.Ordinal));
+        Assert.Contains(bridge.Events, e => (string?)e["evt"] == "session" && (string?)e["payload"]!["state"] == "recording");
         var drive = await Call("stopSession", "{}");
 
         Assert.Equal(ClippingPct(lap), (double)drive["clippingPct"]!, 1.5);

@@ -29,19 +29,39 @@ public sealed class TestBridge : IDesktopServices
         string[] sdkFolders = [Path.Combine(TestHome.Root, "no-sdk")];
         var machine = new MachineSnapshots(dumper, sdkFolders);
         var rules = RuleSet.LoadEmbedded();
+        var capture = CaptureDependencies.ForThisMachine("test", dumper, sdkFolders);
         SessionService? sessions = null;
         SettingsSnapshot Snapshot(GameId game) => sessions!.WithLatestDrive(machine.Take(game), DateTimeOffset.Now);
         AuditResult Audit(string game) => LiveAudits.Audit(Snapshot, rules, game);
         Sessions = sessions = new SessionService(settingsAtStart: game => Audit(game).Snapshot.Settings, openView: openView, limits: limits);
         Host = new BridgeHost(this, line => Events.Enqueue(JsonNode.Parse(line)!.AsObject()),
-            () => new CaptureRunner(CaptureDependencies.ForThisMachine("test", dumper, sdkFolders)),
-            captureFolder: () => Path.Combine(TestHome.Root, "Captures"),
+            () => new CaptureRunner(openView is null ? capture : capture with { OpenSharedMemory = openView }),
+            captureFolder: () => CaptureFolder,
             live: live ? samples => new LiveAudits(Snapshot, rules, new AuditHistory(AuditHistory.DefaultPath()), samples.Layers) : null,
             fixes: new FixService(Audit, rules, FixService.DefaultFolder(), processes),
             sessions: sessions)
         {
             Log = FfbDoctor.Bridge.Diagnostics.AppLog.Default,
         };
+    }
+
+    public static string CaptureFolder => Path.Combine(TestHome.Root, "Captures");
+
+    /// <summary>The capture events' payloads, waited for up to the first that <paramref name="last"/> matches.</summary>
+    public async Task<List<JsonNode>> Captured(Func<JsonNode, bool> last)
+    {
+        var seen = new List<JsonNode>();
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline; await Task.Delay(20))
+        {
+            while (Events.TryDequeue(out var e))
+            {
+                if ((string?)e["evt"] != "capture") continue;
+                seen.Add(e["payload"]!);
+                if (last(seen[^1])) return seen;
+            }
+        }
+
+        throw new TimeoutException("The capture did not get there: " + string.Join(" | ", seen.Select(s => s.ToJsonString())));
     }
 
     /// <summary>One request as the shell sends it; the whole response comes back.</summary>
