@@ -16,13 +16,7 @@ public sealed class PitHouseMozaSdkDumper : IMozaSdkDumper
 {
     /// <summary>The getters MozaSdkReader maps, with the angle and equaliser it reads as objects.</summary>
     public static IReadOnlyList<string> Getters { get; } =
-    [
-        "getMotorFfbStrength", "getMotorRoadSensitivity", "getMotorFfbReverse",
-        "getMotorLimitWheelSpeed", "getMotorNaturalDamper", "getMotorNaturalFriction",
-        "getMotorNaturalInertia", "getMotorNaturalInertiaRatio", "getMotorSpringStrength",
-        "getMotorSpeedDamping", "getMotorSpeedDampingStartPoint", "getMotorHandsOffProtection",
-        "getMotorPeakTorque", "getMotorLimitAngle", "getMotorEqualizerAmp",
-    ];
+        [.. Readers.MozaSdkReader.Methods, "getMotorLimitAngle", "getMotorEqualizerAmp"];
 
     private const BindingFlags PublicStatic = BindingFlags.Public | BindingFlags.Static;
 

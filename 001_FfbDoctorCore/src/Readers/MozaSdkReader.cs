@@ -30,6 +30,9 @@ public static class MozaSdkReader
         ["getMotorPeakTorque"] = new("moza.max_torque", ChainLayer.Motor, "Maximum torque output", "%"),
     };
 
+    /// <summary>The getters the table above maps, for the dumper to ask.</summary>
+    internal static IEnumerable<string> Methods => Getters.Keys;
+
     /// <summary>The six-band equaliser, each band's own amplitude property.</summary>
     private static readonly Dictionary<string, (string Id, string Name)> EqBands = new(StringComparer.Ordinal)
     {
