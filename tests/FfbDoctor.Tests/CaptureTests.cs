@@ -3,7 +3,10 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using FfbDoctor.Core.Capture;
+using FfbDoctor.Core.Fanatec;
+using FfbDoctor.Core.Processes;
 using FfbDoctor.Core.Telemetry;
+using FfbDoctor.FanatecBroker;
 using FfbDoctor.GameStub;
 
 namespace FfbDoctor.Tests;
@@ -60,16 +63,29 @@ public class CaptureTests
         Assert.Equal([zipPath], bridge.Opened);
     }
 
-    [Fact]
-    public async Task CancelCaptureDuringTheDelayEndsItAsFailed()
+    [Theory]
+    [InlineData(false, "Recording starts in")]
+    [InlineData(true, "Fanatec App: listening")]
+    public async Task CancelCaptureEndsItAsFailedAndLeavesNoZip(bool fanatecRunning, string cancelAt)
     {
         TestHome.Fresh();
         // A game standing in the pits, so the capture reaches its countdown to recording.
         var game = new ScriptedDrive([new DriveSegment(60, 0, 0)], "ks_mazda_mx5_cup", "magione");
-        var bridge = new TestBridge(openView: game.Open);
+        // Or, before that, the Fanatec App's broker, listened to while its service is seen running.
+        var port = FanatecTests.FreePort();
+        await using var broker = await Broker.StartAsync(port, new Dictionary<string, string>());
+        var bridge = new TestBridge(openView: game.Open, captureWith: deps => !fanatecRunning ? deps : deps with
+        {
+            ScanProcesses = () => [new ProcessRecord("FanatecService", null, null, null, null, null, null)],
+            ListenFanatec = async (time, ct) =>
+            {
+                var heard = await MqttListener.ListenAsync(FanatecApp.BrokerHost, port, FanatecApp.Topics, time, ct);
+                return new FanatecLiveRead(heard.Messages, heard.Error, heard.ListenedFor);
+            },
+        });
 
         await bridge.Call("startCapture", new { sharedMemory = true, seconds = 5, delay = 60 });
-        await bridge.Captured(e => ((string?)e["line"])?.StartsWith("Recording starts in", StringComparison.Ordinal) == true);
+        await bridge.Captured(e => ((string?)e["line"])?.StartsWith(cancelAt, StringComparison.Ordinal) == true);
         Assert.True((bool)(await bridge.Call("cancelCapture"))["cancelled"]!);
 
         var end = (await bridge.Captured(e => (string?)e["type"] is "done" or "failed"))[^1];

@@ -23,13 +23,14 @@ public sealed class TestBridge : IDesktopServices
     public SessionService Sessions { get; }
 
     public TestBridge(Func<IReadOnlyCollection<string>>? processes = null, Func<string, FfbDoctor.Core.Telemetry.ISharedMemoryView?>? openView = null,
-        FfbDoctor.Core.Telemetry.DriveLimits? limits = null, bool live = true)
+        FfbDoctor.Core.Telemetry.DriveLimits? limits = null, bool live = true, Func<CaptureDependencies, CaptureDependencies>? captureWith = null)
     {
         var dumper = new PitHouseMozaSdkDumper();
         string[] sdkFolders = [Path.Combine(TestHome.Root, "no-sdk")];
         var machine = new MachineSnapshots(dumper, sdkFolders);
         var rules = RuleSet.LoadEmbedded();
         var capture = CaptureDependencies.ForThisMachine("test", dumper, sdkFolders);
+        capture = captureWith?.Invoke(capture) ?? capture;
         SessionService? sessions = null;
         SettingsSnapshot Snapshot(GameId game) => sessions!.WithLatestDrive(machine.Take(game), DateTimeOffset.Now);
         AuditResult Audit(string game) => LiveAudits.Audit(Snapshot, rules, game);

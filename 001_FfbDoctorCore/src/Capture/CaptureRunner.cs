@@ -130,35 +130,41 @@ public sealed class CaptureRunner
             Stage(log, source.Id, () => bundle.AddCollected(FileCollector.Collect(source), log));
         }
 
-        // Runs after the file stages; a throw other than cancellation is caught inside and only
-        // warns.
-        var mozaSdkResult = await ReadMozaSdkAsync(options, bundle, log, cancellationToken).ConfigureAwait(false);
-
-        // The Fanatec App's local broker, only listened to while the app is running.
-        await ListenFanatecAsync(processes, bundle, log, cancellationToken).ConfigureAwait(false);
-
+        MozaSdkDumpResult? mozaSdkResult;
         var looks = new List<ShmQuickLook>();
-        if (options.SharedMemory)
+        try
         {
-            // Recording runs inside Stage, so a failure there only warns and the zip is still
-            // finished.
-            Stage(log, "shared memory", () => looks.AddRange(RecordSharedMemory(options, bundle, log, runningGames, cancellationToken)));
-        }
-        else
-        {
-            log.Info("Shared memory: skipped (--no-shm).");
-        }
+            // Runs after the file stages; a throw other than cancellation is caught inside and
+            // only warns.
+            mozaSdkResult = await ReadMozaSdkAsync(options, bundle, log, cancellationToken).ConfigureAwait(false);
 
-        log.Info(string.Empty);
-        log.Info("Review the zip before sharing it: logs and configs can contain your Steam or player name.");
-        // A cancelled capture ends as failed, and leaves no zip without its manifest behind.
-        if (cancellationToken.IsCancellationRequested)
-        {
-            bundle.Dispose();
-            File.Delete(zipPath);
+            // The Fanatec App's local broker, only listened to while the app is running.
+            await ListenFanatecAsync(processes, bundle, log, cancellationToken).ConfigureAwait(false);
+
+            if (options.SharedMemory)
+            {
+                // Recording runs inside Stage, so a failure there only warns and the zip is still
+                // finished.
+                Stage(log, "shared memory", () => looks.AddRange(RecordSharedMemory(options, bundle, log, runningGames, cancellationToken)));
+            }
+            else
+            {
+                log.Info("Shared memory: skipped (--no-shm).");
+            }
+
+            log.Info(string.Empty);
+            log.Info("Review the zip before sharing it: logs and configs can contain your Steam or player name.");
+            // A cancel that a stage swallowed still ends the capture here.
             cancellationToken.ThrowIfCancellationRequested();
         }
-
+        catch (OperationCanceledException)
+        {
+            // A cancelled capture ends as failed, wherever the cancel lands, and leaves no zip
+            // without its manifest behind.
+            bundle.Dispose();
+            File.Delete(zipPath);
+            throw;
+        }
 
         // Finish runs last so the log written so far, including warnings from every stage, can go
         // into the bundle.
