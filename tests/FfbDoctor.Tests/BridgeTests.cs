@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using FfbDoctor.Bridge.Licensing;
 
 namespace FfbDoctor.Tests;
 
@@ -44,5 +45,20 @@ public class BridgeTests
         }
 
         Assert.Equal("Fixes need a real audit, not the sample.", await bridge.Refusal("applyFix", new { game = "ac1", findingId = "ac1-curve-twice" }));
+    }
+
+    [Fact]
+    public async Task Site_pages_open_on_the_site_and_any_other_page_opens_the_account_page()
+    {
+        TestHome.Fresh();
+        var bridge = new TestBridge();
+        foreach (var page in new[] { "support", "privacy", "https://elsewhere.example/" })
+        {
+            Assert.True((bool)(await bridge.Call("openSite", new { page }))["ok"]!);
+        }
+
+        Assert.Equal(new[] { "support/", "privacy/#app", "account/" }.Select(path => new Uri(AccountSite.Default, path).ToString()), bridge.Opened);
+        // The download page is only offered by a bridge that checks for updates.
+        Assert.False((bool)(await bridge.Call("openDownloadPage"))["ok"]!);
     }
 }

@@ -14,7 +14,8 @@ public class UpdateCheckerTests
         var site = new Manifest("""{"version":"99.0.0","releaseDate":"2031-02-03"}""");
         using var updates = new UpdateChecker(site, new UpdateStore(Path.Combine(TestHome.Root, "update-check.json")), "1.0.0");
         var posted = new List<string>();
-        var host = new BridgeHost(new Desktop(_ => { }), posted.Add, () => throw new InvalidOperationException("no capture here"),
+        var opened = new List<Uri>();
+        var host = new BridgeHost(new Desktop(opened.Add), posted.Add, () => throw new InvalidOperationException("no capture here"),
             games: () => [], updates: updates);
 
         await updates.CheckAsync();
@@ -25,6 +26,8 @@ public class UpdateCheckerTests
             ((string?)update["evt"], (string?)update["payload"]!["version"], (string?)update["payload"]!["releaseDate"]));
         var state = JsonNode.Parse(await host.HandleAsync("""{"id":1,"method":"getAppState"}"""))!;
         Assert.Equal("99.0.0", (string?)state["result"]!["update"]!["version"]);
+        await host.HandleAsync("""{"id":2,"method":"openDownloadPage"}""");
+        Assert.Equal([UpdateChecker.DownloadPage], opened);
     }
 
     /// <summary>The download site, serving one version.json.</summary>
