@@ -1,19 +1,23 @@
 using System.IO.Compression;
 using System.Text.Json.Nodes;
+using FfbDoctor.Core.Games;
+using FfbDoctor.Core.Platform;
+using FfbDoctor.Core.Readers;
+using FfbDoctor.Core.Snapshot;
 
 namespace FfbDoctor.Tests;
 
 public class AuditTests
 {
     /// <summary>A Pit House preset the base has loaded: the .mzpreset zip and config.ini naming it.</summary>
-    public static void PitHousePreset(string deviceParams)
+    public static void PitHousePreset(string deviceParams, string devices = "[\"R5\"]")
     {
         var motor = Path.Combine(TestHome.Paths.Documents, "MOZA Pit House", "Presets", "Motor");
         Directory.CreateDirectory(motor);
         using (var zip = ZipFile.Open(Path.Combine(motor, "p1.mzpreset"), ZipArchiveMode.Create))
         using (var writer = new StreamWriter(zip.CreateEntry("preset.json").Open()))
         {
-            writer.Write($"{{\"id\":\"p1\",\"name\":\"Sunday\",\"devices\":[\"R5\"],\"deviceParams\":{deviceParams}}}");
+            writer.Write($"{{\"id\":\"p1\",\"name\":\"Sunday\",\"devices\":{devices},\"deviceParams\":{deviceParams}}}");
         }
 
         TestHome.Write("Documents/MOZA Pit House/Presets/config.ini", "[LastUsedPreset]\nR5=p1\n[IsAutoLoadPreset]\nMotor=false\n");
@@ -48,6 +52,19 @@ public class AuditTests
         var change = Assert.Single(second["changes"]!["items"]!.AsArray())!;
         Assert.Equal(("ac1.steer_lock", "900 deg", "540 deg"), (change["id"]!.GetValue<string>(), change["from"]!.GetValue<string>(), change["to"]!.GetValue<string>()));
         Assert.Contains(second["findings"]!.AsArray(), f => f!["ruleId"]!.GetValue<string>() == "ac1-steering-lock" && f["status"]!.GetValue<string>() == "resolved");
+    }
+
+    [Fact]
+    public void A_preset_value_of_another_kind_is_passed_over_and_the_rest_is_read()
+    {
+        TestHome.Fresh();
+        PitHousePreset("{\"maximumSteeringAngle\":540,\"roadGainV3_1\":\"50\",\"forceFeedbackMaping\":7}", devices: "[\"R5\",1]");
+        var b = new SnapshotBuilder(PathRedactor.None);
+        new PitHouseReader(Path.Combine(TestHome.Paths.Documents, "MOZA Pit House", "Presets")).Read(b, GameId.Ac1);
+
+        Assert.Equal(("MOZA R5", "Sunday"), (b.Base, b.PitHousePreset!.Name));
+        Assert.Equal(540d, b.Settings.Single(s => s.Id == "moza.steering_angle").Number);
+        Assert.DoesNotContain(b.Settings, s => s.Id is "moza.road_eq" or "moza.ffb_curve");
     }
 
     private static (string, string, string) Shown(JsonObject s) =>

@@ -49,6 +49,32 @@ public class FanatecTests
         Assert.Empty(silent.Settings);
     }
 
+    [Fact]
+    public async Task ABrokerWithNothingToPublishIsStillPinged()
+    {
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        // A broker that answers CONNECT and SUBSCRIBE, then publishes nothing: it waits 20 s for a
+        // PINGREQ (0xC0), as a real one drops a client that stays silent past its keep-alive.
+        var broker = Task.Run(async () =>
+        {
+            using var peer = await server.AcceptTcpClientAsync();
+            var stream = peer.GetStream();
+            var buffer = new byte[256];
+            await stream.ReadAsync(buffer);
+            await stream.WriteAsync(new byte[] { 0x20, 2, 0, 0 });
+            await stream.ReadAsync(buffer);
+            using var quiet = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            try { return await stream.ReadAsync(buffer, quiet.Token) > 0 && buffer[0] == 0xC0; }
+            catch (OperationCanceledException) { return false; }
+        });
+
+        await MqttListener.ListenAsync(FanatecApp.BrokerHost, ((IPEndPoint)server.LocalEndpoint).Port, FanatecApp.Topics, TimeSpan.FromSeconds(25));
+        server.Stop();
+
+        Assert.True(await broker);
+    }
+
     private static SnapshotBuilder Read(MqttListenResult heard)
     {
         var b = new SnapshotBuilder(PathRedactor.None);

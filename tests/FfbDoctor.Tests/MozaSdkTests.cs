@@ -61,6 +61,27 @@ public sealed class MozaSdkTests : IDisposable
     }
 
     [Fact]
+    public void AnAnswerThatIsNoNumberAddsNoRowAndTheOthersStay()
+    {
+        var b = new SnapshotBuilder(PathRedactor.None);
+        MozaSdkReader.Read(b, Dump("""{"limitAngle":900,"gameMaxAngle":"900"}""", """{"EqualizerAmp13":null,"EqualizerAmp39":40}"""), null);
+        Assert.Equal([("moza.eq_39hz", 40d), ("moza.max_torque", 80d), ("moza.steering_angle", 900d)],
+            b.Settings.Select(s => (s.Id, s.Number!.Value)).OrderBy(s => s.Id, StringComparer.Ordinal));
+
+        // An angle that is no number is a base that did not answer.
+        var off = new SnapshotBuilder(PathRedactor.None);
+        MozaSdkReader.Read(off, Dump("""{"limitAngle":"900"}""", "{}"), null);
+        Assert.False(off.BaseConnected);
+
+        static MozaSdkDumpResult Dump(string angle, string bands) => new(
+            [new("getMotorLimitAngle", JsonDocument.Parse(angle).RootElement, "NORMAL"),
+             new("getMotorEqualizerAmp", JsonDocument.Parse(bands).RootElement, "NORMAL"),
+             new("getMotorFfbStrength", JsonDocument.Parse("true").RootElement, "NORMAL"),
+             new("getMotorPeakTorque", 80, "NORMAL")],
+            [], "READY", []);
+    }
+
+    [Fact]
     public void AFolderWithoutTheWholeSdkResolvesToNothing()
     {
         Assert.Null(MozaSdk.ResolveFolder(_folder));

@@ -76,20 +76,25 @@ public static class MqttListener
             while (DateTimeOffset.Now < deadline)
             {
                 var remaining = deadline - DateTimeOffset.Now;
+                // The read also wakes when the next ping is due, so a broker that publishes nothing
+                // for a while is still pinged.
+                var untilPing = lastSent + TimeSpan.FromSeconds(15) - DateTimeOffset.Now;
+                if (untilPing < remaining) remaining = untilPing;
                 using var read = CancellationTokenSource.CreateLinkedTokenSource(listen.Token);
                 // Clamps a negative remainder to zero. Hitting the deadline cancels the read, and
-                // the catch below turns that into a clean stop.
+                // the loop's condition turns that into a clean stop.
                 read.CancelAfter(remaining < TimeSpan.Zero ? TimeSpan.Zero : remaining);
                 Packet? packet;
+                var woken = false;
                 try { packet = await ReadPacketAsync(stream, read.Token).ConfigureAwait(false); }
-                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { break; }
-                // A null packet means the broker closed the stream. The listen then ends without
-                // an error.
-                if (packet is null) break;
+                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { packet = null; woken = true; }
+                // A null packet that no wake-up explains means the broker closed the stream. The
+                // listen then ends without an error.
+                if (packet is null && !woken) break;
 
                 // Type 3 is PUBLISH. Every other packet, such as SUBACK and PINGRESP, is read and
                 // dropped.
-                if (packet.Type == 3)
+                if (packet?.Type == 3)
                 {
                     var message = MqttPackets.ParsePublish(packet.Flags, packet.Body);
                     if (message is not null)

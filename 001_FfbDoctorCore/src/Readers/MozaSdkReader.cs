@@ -68,7 +68,7 @@ public static class MozaSdkReader
             var value = ToElement(first.Value);
             if (value.ValueKind == JsonValueKind.Object
                 && value.TryGetProperty("limitAngle", out var deg)
-                && deg.TryGetInt32(out var angle))
+                && deg.ValueKind == JsonValueKind.Number && deg.TryGetInt32(out var angle))
             {
                 // Zero or a negative angle reads as a base that never spoke, per the rule above;
                 // any positive whole number of degrees counts as live.
@@ -132,7 +132,7 @@ public static class MozaSdkReader
                     // Unknown band names and non-numeric amplitudes are skipped, so a band the
                     // table does not list never gets an invented id.
                     if (!EqBands.TryGetValue(band.Name, out var meta)
-                        || !band.Value.TryGetDouble(out var band_v))
+                        || band.Value.ValueKind != JsonValueKind.Number || !band.Value.TryGetDouble(out var band_v))
                     {
                         continue;
                     }
@@ -153,7 +153,7 @@ public static class MozaSdkReader
 
             // Getters missing from the table, or returning something other than a bare number, add
             // no row.
-            if (Getters.TryGetValue(value.Method, out var map) && json.TryGetDouble(out var number))
+            if (Getters.TryGetValue(value.Method, out var map) && json.ValueKind == JsonValueKind.Number && json.TryGetDouble(out var number))
             {
                 b.Add(new Setting
                 {
@@ -181,7 +181,7 @@ public static class MozaSdkReader
 
     private static void AddNumber(SnapshotBuilder b, JsonElement obj, string property, string id, ChainLayer layer, string name, string? unit, string getter)
     {
-        if (obj.TryGetProperty(property, out var el) && el.TryGetDouble(out var number))
+        if (obj.TryGetProperty(property, out var el) && el.ValueKind == JsonValueKind.Number && el.TryGetDouble(out var number))
         {
             b.Add(new Setting
             {

@@ -73,7 +73,7 @@ public sealed class PitHouseReader
         // A device entry that is not a string becomes empty text rather than being dropped.
         IReadOnlyList<string> devices = root.TryGetProperty("devices", out var devs)
             && devs.ValueKind == JsonValueKind.Array
-                ? devs.EnumerateArray().Select(d => d.GetString() ?? string.Empty).ToList()
+                ? devs.EnumerateArray().Select(d => d.ValueKind == JsonValueKind.String ? d.GetString()! : string.Empty).ToList()
                 : [];
 
         return new PitHousePreset(
@@ -282,7 +282,7 @@ public sealed class PitHouseReader
         // The road-gain EQ is emitted as one row, so its nine bands are consumed here.
         var bands = Enumerable.Range(1, 9)
             .Select(i => preset.Params.TryGetValue($"roadGainV3_{i}", out var v)
-                         && v.TryGetInt32(out var n) ? (int?)n : null)
+                         && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? (int?)n : null)
             .ToList();
         // The EQ row is added only when all nine bands are present and integral. If any band is
         // missing or not an int, no EQ row is written and the band keys stay in the unmapped list.
@@ -304,7 +304,7 @@ public sealed class PitHouseReader
         {
             // Settings for the curve are added only if it decodes. Because the key is in Skipped,
             // an undecodable curve is not listed as unmapped either.
-            var curve = FfbCurve.Decode(curveValue.GetString());
+            var curve = FfbCurve.Decode(curveValue.ValueKind == JsonValueKind.String ? curveValue.GetString() : null);
             if (curve is not null)
             {
                 b.Add(new Setting
