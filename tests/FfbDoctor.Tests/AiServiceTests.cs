@@ -21,6 +21,11 @@ public class AiServiceTests
               {"title":"Old clipping","severity":"critical","status":"resolved"}]}}
             """)!.AsObject();
 
+        // With consent off nothing is sent: the one answer the month allows is still there after.
+        var off = await Ai(token).AnswerAsync("explain", null, context);
+        Assert.Equal((AiSource.Unavailable, "AI answers are off. Turn them on to ask."), (off.Source, off.Note));
+        Ai(token).SetConsent(true);
+
         var answer = await Ai(token).AnswerAsync("explain", null, context);
         Assert.Equal(["Gain clips", "Minimum force adds a floor"], answer.IssuesOrdered);
         Assert.Contains("Assetto Corsa: 2 open finding(s)", answer.Text);

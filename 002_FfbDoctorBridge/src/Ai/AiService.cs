@@ -239,6 +239,15 @@ public sealed class AiService
             return new AiAnswer(string.Empty, [], AiSource.Unavailable, 0, false, "Sign in to use AI answers.");
         }
 
+        // The banner's toggle stops the call itself: with consent off, nothing is sent.
+        lock (_gate)
+        {
+            if (!Current().Consent)
+            {
+                return new AiAnswer(string.Empty, [], AiSource.Unavailable, 0, false, "AI answers are off. Turn them on to ask.");
+            }
+        }
+
         using HttpRequestMessage request = new(HttpMethod.Post, new Uri(_site, "account/ai"));
         request.Headers.TryAddWithoutValidation("X-Device-Token", _deviceToken());
         request.Content = JsonContent.Create(new JsonObject { ["kind"] = kind, ["question"] = question, ["context"] = AiContext.Trim(context!) });
@@ -260,7 +269,10 @@ public sealed class AiService
 
         if (body is not null)
         {
-            Remember(body);
+            lock (_gate)
+            {
+                Remember(body);
+            }
         }
 
         // With no body or no valid count, the answer reports 0 used.
