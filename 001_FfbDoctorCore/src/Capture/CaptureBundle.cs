@@ -58,6 +58,7 @@ public sealed class CaptureBundle : IDisposable
 
         int filesAdded = 0;
         long bytesAdded = 0;
+        var readFailures = 0;
         foreach (var file in result.Files)
         {
             // Backslashes become '/' because zip entry names use forward slashes; the TrimEnd
@@ -79,6 +80,7 @@ public sealed class CaptureBundle : IDisposable
                 // Only the redacted path reaches the manifest; the exception message is stored as
                 // given.
                 Manifest.Skipped.Add(new SkippedRecord(source.Id, _redactor.Redact(file.FullPath), "read failed: " + ex.Message, file.Size));
+                readFailures++;
             }
         }
 
@@ -95,7 +97,7 @@ public sealed class CaptureBundle : IDisposable
             Mode: source.Mode == CaptureMode.Contents ? "contents" : "listing",
             FilesCaptured: filesAdded,
             BytesCaptured: bytesAdded,
-            FilesSkipped: result.Skipped.Count,
+            FilesSkipped: result.Skipped.Count + readFailures,
             ListingEntry: listingEntry));
 
         // The log gets the same numbers so the user can see at capture time, not only after
@@ -104,7 +106,7 @@ public sealed class CaptureBundle : IDisposable
         {
             var summary = source.Mode == CaptureMode.Contents
                 ? $"{filesAdded} file(s), {FileCollector.FormatBytes(bytesAdded)}" +
-                  (result.Skipped.Count > 0 ? $", {result.Skipped.Count} skipped" : string.Empty)
+                  (result.Skipped.Count + readFailures > 0 ? $", {result.Skipped.Count + readFailures} skipped" : string.Empty)
                 : "listing only";
             log.Info("  [found]   " + source.Id + ": " + summary);
         }
@@ -126,19 +128,20 @@ public sealed class CaptureBundle : IDisposable
         // The name is reserved before the source is opened, so a failed read still consumes it and
         // a later entry with the same path gets a "~2" suffix.
         var name = UniqueName(zipPath);
+        // Sharing write and delete lets the copy proceed while a game or driver still has the log
+        // open; the bytes hashed are whatever was read at that moment. The source is opened before
+        // the entry is created, so a file that cannot be opened leaves no empty entry behind.
+        using var source = new FileStream(
+            sourcePath,
+            FileMode.Open,
+            FileAccess.Read,
+            FileShare.Read | FileShare.Write | FileShare.Delete);
         var entry = _zip.CreateEntry(name, CompressionLevel.Optimal);
         // Windows local time is used because zip DOS timestamps are local and have no zone.
         entry.LastWriteTime = ClampZipTime(info.LastWriteTime);
 
         string sha;
         long written = 0;
-        // Sharing write and delete lets the copy proceed while a game or driver still has the log
-        // open; the bytes hashed are whatever was read at that moment.
-        using (var source = new FileStream(
-            sourcePath,
-            FileMode.Open,
-            FileAccess.Read,
-            FileShare.Read | FileShare.Write | FileShare.Delete))
         using (var stream = entry.Open())
         using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
         {

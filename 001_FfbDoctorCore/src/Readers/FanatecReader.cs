@@ -122,8 +122,12 @@ public static class FanatecReader
                                      : Array(model, "AdvancedTuningSettings"))
                          ?? [];
             if (usable.Count == 0)
+            {
                 usable = Array(model, simplified ? "AdvancedTuningSettings"
                                                  : "StandardTuningSettings") ?? [];
+                // From here on it names the menu the values come from, for the label below.
+                simplified = !simplified;
+            }
             // A single slot is taken as active without checking activeIndex against its UserIndex.
             if (usable.Count == 1) active = usable[0];
             else if (activeIndex is { } index)

@@ -22,7 +22,7 @@ public static class FixTargets
     /// over a setting the tool refuses to edit would otherwise sit open with
     /// an Apply button that can only ever fail.
     ///
-    /// All or nothing. When any action cannot be edited, the rule resolves to
+    /// All or nothing. When any action with work left cannot be edited, the rule resolves to
     /// nothing rather than to the rest.
     /// </summary>
     public static IReadOnlyList<FixTarget> Resolve(Rule rule, SettingsSnapshot snapshot)
@@ -42,18 +42,19 @@ public static class FixTargets
                 continue;
             }
 
-            if (!Editable(setting, action))
+            // A section removal is done once the setting is off. Any other action is done once the
+            // value matches, compared by SameValue. An action already done needs no edit, so it
+            // blocks nothing either.
+            var alreadyDone = action.RemoveSection
+                ? !setting.IsOn
+                : SameValue(setting.Value, action.Set);
+
+            if (!alreadyDone && !Editable(setting, action))
             {
                 // Returning here drops any targets already gathered, which keeps the result all or
                 // nothing.
                 return Array.Empty<FixTarget>();
             }
-
-            // A section removal is done once the setting is off. Any other action is done once the
-            // value matches, compared by SameValue.
-            var alreadyDone = action.RemoveSection
-                ? !setting.IsOn
-                : SameValue(setting.Value, action.Set);
 
             if (!alreadyDone)
             {
