@@ -179,9 +179,10 @@ public sealed class FixService
             }
             catch (Exception wrote) when (wrote is IOException or UnauthorizedAccessException)
             {
-                // nothing is left half-undone: what went back is put back the way it was
-                foreach (var (path, bytes) in overwritten)
-                    TryRestore(path, bytes);
+                // what went back is put back the way it was; what could not be is said plainly
+                var stuck = overwritten.Where(w => !TryRestore(w.Path, w.Bytes)).Select(w => Path.GetFileName(w.Path)).ToList();
+                if (stuck.Count > 0)
+                    throw new BridgeException($"Undo could not write the files ({wrote.Message}), and {string.Join(" and ", stuck)} could not be put back.");
                 throw new BridgeException("Undo could not write the files (" + wrote.Message +
                     "). They are as they were before you pressed undo.");
             }

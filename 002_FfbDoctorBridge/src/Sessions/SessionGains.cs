@@ -12,6 +12,7 @@ public static class SessionGains
     public static IReadOnlyDictionary<string, string> GameGain { get; } = new Dictionary<string, string>(StringComparer.Ordinal)
     {
         ["ac1"] = "ac1.ffb_gain",
+        ["acrally"] = "acrally.ini.overallmultiplier",
     };
 
     /// <summary>

@@ -243,7 +243,7 @@ public sealed class UsageReporter : IAsyncDisposable
             // Each request is given 10 seconds, whatever deadline the caller's token carries.
             cts.CancelAfter(TimeSpan.FromSeconds(10));
 
-            HttpResponseMessage response = await http
+            using HttpResponseMessage response = await http
                 .PostAsJsonAsync(_endpoint, body, JsonSerializerOptions.Default, cts.Token)
                 .ConfigureAwait(false);
 
@@ -271,6 +271,10 @@ public sealed class UsageReporter : IAsyncDisposable
         // The timer is stopped first, so no tick can start a flush that competes with the final
         // one.
         if (_timer is not null) await _timer.DisposeAsync().ConfigureAwait(false);
+        // A flush the timer started may still be waiting on the server (10 s at most): it is let
+        // finish, so the final flush is not skipped and the semaphore is not disposed under it.
+        await _sending.WaitAsync().ConfigureAwait(false);
+        _sending.Release();
 
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
         // The final flush is limited to 3 seconds and sends at most one batch.
