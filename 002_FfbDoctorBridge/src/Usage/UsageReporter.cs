@@ -158,8 +158,9 @@ public sealed class UsageReporter : IAsyncDisposable
         long msec = (long)Math.Clamp((now - _last).TotalMilliseconds, 1, 5 * 60_000);
         _last = now;
 
-        // GA4 ignores events with no engagement time, so every event carries one.
+        // GA4 ignores events with no engagement time, so every event carries one, and its session.
         p["engagement_time_msec"] = msec;
+        p["session_id"] = _session;
 
         // A full queue drops new events silently. Track still returns true for them.
         if (_queue.Count < MaxQueue)
