@@ -9,7 +9,7 @@ namespace FfbDoctor.Core.Capture;
 
 /// <summary>Everything capture reaches the operating system through. The CLI builds this from
 /// the real scanners; tests hand it fakes, which is why nothing in
-/// <see cref="CaptureOrchestrator"/> touches the filesystem, a process or the clock directly.
+/// <see cref="CaptureRunner"/> touches the filesystem, a process or the clock directly.
 /// </summary>
 public sealed record CaptureDependencies
 {
@@ -56,7 +56,7 @@ public sealed record CaptureDependencies
     /// <summary>For `session.tool_version`, so a zip records which build produced it.</summary>
     public string ToolVersion { get; init; } = "dev";
 
-    /// <summary>Start/end cue (failure-resilience spec B2): "begin recording" is announced but
+    /// <summary>Start/end cue: "begin recording" is announced but
     /// never the ending, which later frames would cut short. kind is "start" or "end". Default
     /// is the Windows console beep; SSH and CI leave it silent when console output is
     /// redirected. Injected for the same reason [Sleep] is: tests must not make a sound.</summary>

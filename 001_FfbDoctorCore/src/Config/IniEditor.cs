@@ -3,7 +3,7 @@ using System.Text;
 namespace FfbDoctor.Core.Config;
 
 /// <summary>
-/// Faithful editing of the games' Boost.Property_Tree INI flavor: a
+/// Faithful editing of the games' Boost.PropertyTree INI flavor: a
 /// round-trip model that keeps untouched lines -- including every comment --
 /// byte for byte and rewrites only what a call asks about.
 /// </summary>

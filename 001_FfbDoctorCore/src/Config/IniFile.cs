@@ -3,7 +3,7 @@ using System.Globalization;
 namespace FfbDoctor.Core.Config;
 
 /// <summary>
-/// The games' INI files are Boost.Property_Tree files: sections in [brackets],
+/// The games' INI files are Boost.PropertyTree files: sections in [brackets],
 /// keys as key=value, ; comments. A BOM and CRLF line endings are both tolerated.
 /// </summary>
 public sealed class IniFile

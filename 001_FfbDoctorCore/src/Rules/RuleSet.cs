@@ -292,8 +292,7 @@ public sealed class RuleSet(IReadOnlyList<Rule> rules)
         }
 
         var constant = Scalar(map[tests[0]]);
-        // The && binds tighter than or, so only Lte is number-checked here; Gt, Gte and Lt
-        // constants pass through unparsed.
+        // Gt, Gte, Lt and Lte all need a constant that parses as a number.
         if (op is TestOp.Gt or TestOp.Gte or TestOp.Lt or TestOp.Lte && !double.TryParse(constant, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
         {
             throw new RuleException($"{source}: {path}.{tests[0]} needs a number, not '{constant}'.");

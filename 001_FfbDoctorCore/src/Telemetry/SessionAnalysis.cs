@@ -6,7 +6,7 @@ using FfbDoctor.Core.Snapshot;
 
 namespace FfbDoctor.Core.Telemetry;
 
-/// <summary>Conclusions read out of shared memory while somebody drives (#7).</summary>
+/// <summary>Conclusions read out of shared memory while somebody drives.</summary>
 public static class SessionAnalysis
 {
     /// <summary>Fixed-width histogram over |finalFF|: twenty 5% bins across 0..1.</summary>
@@ -28,7 +28,7 @@ public static class SessionAnalysis
         var header = physics.Header;
         var layout = TelemetryLayouts.For(header.Game);
 
-        // Truncated captures keep the samples that contain the force (#3).
+        // Truncated captures keep the samples that contain the force.
         var samples = physics.Samples.Where(s => s.Bytes.Length >= layout.MinPhysicsBytes).ToList();
         // An empty filtered list still yields a full record: zero driving, an all-zero histogram
         // of Bins entries and one explanatory note, so callers never get a null or an exception
@@ -77,7 +77,7 @@ public static class SessionAnalysis
     }
 
     /// <summary>
-    /// Turn an accumulator into the record, with the warnings (#7.5): nothing driven, zero force
+    /// Turn an accumulator into the record, with the warnings: nothing driven, zero force
     /// while driving, force values outside 0..1 and offsets not yet checked on a real drive.
     /// </summary>
     public static SessionMetrics Measure(SessionAccumulator accumulator, string? game, string? car, string? track, double recordedSeconds, double minSpeedKmh = 5)

@@ -48,7 +48,7 @@ public static class SharedMemorySampler
                 for (var i = 0; i < views.Count; i++)
                 {
                     views[i].Read(buffers[i]);
-                    // Store only when the block changed (#4): any difference over the view's
+                    // Store only when the block changed: any difference over the view's
                     // whole width counts.
                     var previous = last[i];
                     // Comparing against the last stored snapshot, not the last read, means a

@@ -4,7 +4,7 @@ using System.Runtime.Versioning;
 namespace FfbDoctor.Core.Telemetry;
 
 /// <summary>
-/// A shared memory block opened read-only by name (#5). Blocks bigger than a megabyte are
+/// A shared memory block opened read-only by name. Blocks bigger than a megabyte are
 /// read at their first megabyte.
 /// </summary>
 [SupportedOSPlatform("windows")]
