@@ -495,7 +495,7 @@ public sealed class BridgeHost
         var game = p?["game"]?.GetValue<string>()
                    ?? throw new BridgeException("Missing game.");
         // Only games in scope are accepted, matching the list that getAppState offers.
-        if (!KnownGames.All.Any(g => g.Key == game && g.InMvpScope))
+        if (!KnownGames.All.Any(g => g.Key == game && g.IsSupported))
         {
             throw new BridgeException($"Unknown game '{game}'.");
         }
@@ -592,7 +592,7 @@ public sealed class BridgeHost
             .ToHashSet();
 
         return KnownGames.All
-            .Where(g => g.InMvpScope)
+            .Where(g => g.IsSupported)
             .OrderBy(g => g.Id is GameId.IRacing ? 0 : g.Id is GameId.Ac1 ? 1 : 2)
             .Select(g => new GameState(g.Key, g.DisplayName, installed.Contains(g.SteamAppId), running.Contains(g.Key)))
             .ToList();

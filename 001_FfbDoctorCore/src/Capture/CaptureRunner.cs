@@ -281,7 +281,7 @@ public sealed class CaptureRunner
         {
             if (options.MozaSdkPath is not null)
             {
-                log.Warn($"--moza-sdk: no x64 {"MOZA_API_CSharp.dll"} + {string.Join(" + ", MozaSdk.NativeLibraries)} found under {options.MozaSdkPath}.");
+                log.Warn($"--moza-sdk: no x64 {MozaSdk.ManagedLibrary} + {string.Join(" + ", MozaSdk.NativeLibraries)} found under {options.MozaSdkPath}.");
             }
             else
             {
@@ -476,7 +476,7 @@ public sealed class CaptureRunner
     internal static string? GameForMapping(string mapping, IReadOnlyList<string> runningGames)
     {
         // ACE mappings are distinctive, so we can say which game is reporting.
-        if (mapping.StartsWith(@"Local\acevo_pmf_", StringComparison.OrdinalIgnoreCase))
+        if (mapping.StartsWith(KnownGames.AcEvoPrefix, StringComparison.OrdinalIgnoreCase))
         {
             // An EVO mapping is attributed only when EVO itself is seen running; otherwise it
             // stays unattributed rather than being assigned to another game.
@@ -484,14 +484,14 @@ public sealed class CaptureRunner
         }
 
         // AC1/ACC/AC Rally reuse the same mapping names, so they are shared rather than guessed.
-        var shooters = runningGames.Where(g => g != KnownGames.AcEvo.Key).ToList();
+        var candidates = runningGames.Where(g => g != KnownGames.AcEvo.Key).ToList();
         // With no non-EVO game running the owner is unknown (null); with two or more it is
         // reported as "ambiguous:" plus every candidate so nothing is guessed.
-        return shooters.Count switch
+        return candidates.Count switch
         {
             0 => null,
-            1 => shooters[0],
-            _ => "ambiguous:" + string.Join('+', shooters),
+            1 => candidates[0],
+            _ => "ambiguous:" + string.Join('+', candidates),
         };
     }
 

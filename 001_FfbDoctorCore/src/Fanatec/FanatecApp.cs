@@ -46,15 +46,15 @@ public static class FanatecApp
     public static async Task<FanatecLiveRead> ListenAsync(TimeSpan duration, CancellationToken cancellationToken = default)
     {
         // Messages heard before a failure are kept and returned alongside the error.
-        var r = await MqttListener.ListenAsync(BrokerHost, BrokerPort, Topics, duration, cancellationToken).ConfigureAwait(false);
+        var result = await MqttListener.ListenAsync(BrokerHost, BrokerPort, Topics, duration, cancellationToken).ConfigureAwait(false);
         // Adds context only when the listener reported an error. A null error means the listen ran
         // to its end or the broker closed the connection cleanly.
-        var error = r.Error is null
+        var error = result.Error is null
             ? null
-            : $"The Fanatec App's message broker could not be read: {r.Error} " +
+            : $"The Fanatec App's message broker could not be read: {result.Error} " +
               $"It runs as part of the Fanatec App on port {BrokerPort}.";
         // ListenedFor is zero when the connect or the CONNACK failed.
-        return new FanatecLiveRead(r.Messages, error, r.ListenedFor);
+        return new FanatecLiveRead(result.Messages, error, result.ListenedFor);
     }
 }
 

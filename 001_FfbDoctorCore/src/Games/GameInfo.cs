@@ -1,7 +1,7 @@
 namespace FfbDoctor.Core.Games;
 
 /// <summary>
-/// InMvpScope marks whether the game is within the current supported set.
+/// IsSupported marks whether the game is within the current supported set.
 /// </summary>
 public sealed record GameInfo(
     GameId Id,
@@ -10,4 +10,4 @@ public sealed record GameInfo(
     string? SteamAppId,
     IReadOnlyList<string> ProcessNames,
     string? SharedMemoryPrefix,
-    bool InMvpScope);
+    bool IsSupported);

@@ -16,7 +16,7 @@ public static class KnownGames
         SteamAppId: "244210",
         ProcessNames: ["acs", "acs_x86"],
         SharedMemoryPrefix: AcpmfPrefix,
-        InMvpScope: true);
+        IsSupported: true);
 
     /// <summary>
     /// Shared-memory prefix published as Local\acpmf_* by AC1, Rally and Competizione.
@@ -26,17 +26,14 @@ public static class KnownGames
     /// <summary>Shared-memory prefix published by Assetto Corsa EVO.</summary>
     public const string AcEvoPrefix = @"Local\acevo_pmf_";
 
-    /// <summary>
-    /// Same value as AcEvoPrefix, written as a literal; keep the two in step.
-    /// </summary>
     public static GameInfo AcEvo { get; } = new(
         GameId.AcEvo,
         Key: "acevo",
         DisplayName: "Assetto Corsa EVO",
         SteamAppId: "3058630",
         ProcessNames: ["AssettoCorsaEVO"],
-        SharedMemoryPrefix: @"Local\acevo_pmf_",
-        InMvpScope: true);
+        SharedMemoryPrefix: AcEvoPrefix,
+        IsSupported: true);
 
     public static GameInfo AcRally { get; } = new(
         GameId.AcRally,
@@ -45,7 +42,7 @@ public static class KnownGames
         SteamAppId: "3917090",
         ProcessNames: ["acr", "acr-Win64-Shipping"],
         SharedMemoryPrefix: AcpmfPrefix,
-        InMvpScope: true);
+        IsSupported: true);
 
     public static GameInfo Acc { get; } = new(
         GameId.Acc,
@@ -55,7 +52,7 @@ public static class KnownGames
         // Match either process name.
         ProcessNames: ["acc", "AC2-Win64-Shipping"],
         SharedMemoryPrefix: AcpmfPrefix,
-        InMvpScope: false);
+        IsSupported: false);
 
     public static IReadOnlyList<GameInfo> All { get; } = [Ac1, AcEvo, AcRally, Acc];
 

@@ -11,19 +11,19 @@ public sealed class Ac1Reader
 {
     private const string Csp = "CSP FFB Tweaks";
 
-    private readonly string _ac;
+    private readonly string _documentsAcFolder;
     private readonly string? _install;
 
     public Ac1Reader(string documentsAcFolder, string? installFolder)
     {
-        _ac = documentsAcFolder;
+        _documentsAcFolder = documentsAcFolder;
         _install = installFolder;
     }
 
     public void Read(SnapshotBuilder b)
     {
         ArgumentNullException.ThrowIfNull(b);
-        var cfg = Path.Combine(_ac, "cfg");
+        var cfg = Path.Combine(_documentsAcFolder, "cfg");
         // Without the cfg folder none of the files below can exist, so only one missing entry is
         // recorded and nothing else is read.
         if (!Directory.Exists(cfg))
@@ -116,9 +116,9 @@ public sealed class Ac1Reader
         // AddIni's result gates the check, and an empty CURVE is skipped, so the note only appears
         // for a named LUT file that is absent from the cfg folder.
         if (b.AddIni(ini, "LUT", "CURVE", "ac1.post_lut", ChainLayer.Post, "Post-processing LUT file") &&
-            ini.Get("LUT", "CURVE") is { Length: > 0 } csv && !File.Exists(Path.Combine(cfg, csv)))
+            ini.Get("LUT", "CURVE") is { Length: > 0 } lutFile && !File.Exists(Path.Combine(cfg, lutFile)))
         {
-            b.Note($"ff_post_process.ini names LUT '{csv}', which is not in the cfg folder.");
+            b.Note($"ff_post_process.ini names LUT '{lutFile}', which is not in the cfg folder.");
         }
     }
 

@@ -81,7 +81,7 @@ public static class FanatecReader
         if (tunings.Count == 0)
         {
             b.Missing("Fanatec tuning menu",
-                $"The Fanatec App's service was running, but it sent no tuning values in the "
+                "The Fanatec App's service was running, but it sent no tuning values in the "
               + $"{live.ListenedFor.TotalSeconds.ToString("0.#", CultureInfo.InvariantCulture)} s "
               + "FFB Doctor listened. It sends nothing without a Fanatec base connected, and may "
               + "only send them while the App window is open or when a value changes: connect the "
@@ -140,7 +140,7 @@ public static class FanatecReader
             {
                 b.Missing("Fanatec tuning slot in use",
                     $"The Fanatec App sent {usable.Count} tuning slots but not which one the "
-                  + $"base is using.");
+                  + "base is using.");
                 return;
             }
             var menu = simplified ? "standard" : "advanced";
@@ -188,7 +188,7 @@ public static class FanatecReader
                 Source = new SettingSource(SourceKind.FanatecApp,
                     "Fanatec App service, topic HW_UI_TuningsSettings_GET", how, map.Key),
                 Note = $"Raw value from the Fanatec App ({map.Does}); how it maps to the base's "
-                     + $"display is not confirmed yet." + range,
+                     + "display is not confirmed yet." + range,
             });
             mapped++;
         }

@@ -132,7 +132,7 @@ public static class MozaSdkReader
                     // Unknown band names and non-numeric amplitudes are skipped, so a band the
                     // table does not list never gets an invented id.
                     if (!EqBands.TryGetValue(band.Name, out var meta)
-                        || band.Value.ValueKind != JsonValueKind.Number || !band.Value.TryGetDouble(out var band_v))
+                        || band.Value.ValueKind != JsonValueKind.Number || !band.Value.TryGetDouble(out var amplitude))
                     {
                         continue;
                     }
@@ -143,7 +143,7 @@ public static class MozaSdkReader
                         Layer = ChainLayer.BaseInput,
                         Name = meta.Name,
                         Value = band.Value.GetRawText(),
-                        Number = band_v,
+                        Number = amplitude,
                         Unit = "%",
                         Source = new SettingSource(SourceKind.Sdk, "MOZA SDK (live from the base)", value.Method, band.Name),
                     });

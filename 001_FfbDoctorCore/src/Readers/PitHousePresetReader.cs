@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Text.Json;
 
 namespace FfbDoctor.Core.Readers;
@@ -40,11 +37,11 @@ public sealed record FfbCurve(IReadOnlyList<(int In, int Out)> Points)
         // chars become '?', and the values stay 0..255.
         var bytes = System.Text.Encoding.Latin1.GetBytes(raw);
         if (bytes.Length != 12) return null;
-        var pts = new List<(int, int)> { ((int)bytes[0], (int)bytes[1]) };
-        for (var i = 2; i < 10; i += 2) pts.Add(((int)bytes[i], (int)bytes[i + 1]));
+        var points = new List<(int, int)> { (bytes[0], bytes[1]) };
+        for (var i = 2; i < 10; i += 2) points.Add((bytes[i], bytes[i + 1]));
         // The last in-point is forced to 100, so bytes[10] is read by nothing; only the end output
         // comes from the string.
-        pts.Add((100, bytes[11]));
-        return new FfbCurve(pts);
+        points.Add((100, bytes[11]));
+        return new FfbCurve(points);
     }
 }

@@ -129,9 +129,9 @@ public static class SteamLibrary
             return Path.GetFullPath(path.Replace('/', '\\'));
         }
 
-        foreach (var hive in new[] { @"SOFTWARE\WOW6432Node\Valve\Steam", @"SOFTWARE\Valve\Steam" })
+        foreach (var keyPath in new[] { @"SOFTWARE\WOW6432Node\Valve\Steam", @"SOFTWARE\Valve\Steam" })
         {
-            using var machine = Registry.LocalMachine.OpenSubKey(hive);
+            using var machine = Registry.LocalMachine.OpenSubKey(keyPath);
             var installPath = machine?.GetValue("InstallPath") as string;
             if (!string.IsNullOrEmpty(installPath))
             {

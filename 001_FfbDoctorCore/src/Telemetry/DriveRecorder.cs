@@ -10,7 +10,7 @@ namespace FfbDoctor.Core.Telemetry;
 /// Records the shared-memory mappings during a drive, saves them as a .ffbshm bundle and measures
 /// the session.
 /// </summary>
-public sealed partial class DriveRecorder : IDisposable
+public sealed class DriveRecorder : IDisposable
 {
     /// <summary>How much of each mapping is stored.</summary>
     public const int PhysicsStoredBytes = 1024;
@@ -273,7 +273,7 @@ public sealed partial class DriveRecorder : IDisposable
         var message = _message;
         // The zero-force warning is shown only when no limit message is set and data is flowing.
         if (message is null && flowing
-            && _accumulator.ZeroForceDrivingSeconds >= 20)
+            && _accumulator.ZeroForceDrivingSeconds >= SessionAnalysis.ZeroForceWarningSeconds)
             // A stuck FFB reads as exactly 0 for tens of seconds while the car is being driven.
             message = "The force has stayed at exactly 0 for 20 s"
                 + " of driving: this game may not publish its force in shared memory yet.";

@@ -22,8 +22,8 @@ public sealed class SessionAccumulator
     private readonly List<(double T, float Ff, float Speed)> _startBuffer = [];
     private double? _typical;
     private (double T, float Ff, float Speed)? _pending;
-    private readonly double[] _histogram = new double[20];
-    private readonly double[] _fine = new double[200];
+    private readonly double[] _histogram = new double[Bins];
+    private readonly double[] _fine = new double[FineBins];
     private readonly double[] _bandSeconds = new double[SpeedBandEdgesKmh.Count];
     private readonly double[] _bandClipped = new double[SpeedBandEdgesKmh.Count];
     private readonly List<double> _minuteDriving = [];

@@ -24,7 +24,7 @@ public static class SharedMemoryNames
     public static string ShortName(string mapping)
     {
         // With no backslash LastIndexOf returns -1, so the whole name is returned as it is.
-        var dot = mapping.LastIndexOf('\\');
-        return mapping[(dot + 1)..];
+        var backslash = mapping.LastIndexOf('\\');
+        return mapping[(backslash + 1)..];
     }
 }

@@ -144,7 +144,7 @@ public static class ShmAnalysis
 
     private static void DecodePhysics(
         IReadOnlyList<ShmSample> samples,
-        ShmRecordingHeader h,
+        ShmRecordingHeader header,
         bool evo,
         Dictionary<string, object?> fields,
         List<string> notes)
@@ -168,8 +168,8 @@ public static class ShmAnalysis
             BinaryPrimitives.ReadSingleLittleEndian(s.Bytes.AsSpan(SpeedKmhOffset))).ToList();
 
         fields["packetIds"] = packetIds;
-        fields["packetRateHz"] = h.DurationSeconds > 0
-            ? Math.Round(packetIds / h.DurationSeconds, 1) : 0.0;
+        fields["packetRateHz"] = header.DurationSeconds > 0
+            ? Math.Round(packetIds / header.DurationSeconds, 1) : 0.0;
         // NaN and infinities are dropped before Min, Max and Average so one bad value cannot
         // poison the figures.
         ff = ff.Where(float.IsFinite).ToList();

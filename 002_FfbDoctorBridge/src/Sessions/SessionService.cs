@@ -56,7 +56,7 @@ public sealed class SessionService
     /// <summary>Arms a drive for the named game.</summary>
     public SessionStatus Start(string game)
     {
-        var info = KnownGames.All.FirstOrDefault(g => g.Key == game && g.InMvpScope)
+        var info = KnownGames.All.FirstOrDefault(g => g.Key == game && g.IsSupported)
                    ?? throw new BridgeException($"Unknown game '{game}'.");
         lock (_gate)
         {
