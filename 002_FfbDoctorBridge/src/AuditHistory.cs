@@ -58,12 +58,12 @@ public sealed class AuditHistory
 
             // Findings open last time but absent now start at zero audits; they are listed first
             // so the carry-forward below can skip them.
-            foreach (JsonObject f in Array(previous, "open").Where(f => !openNow.Contains(RuleId(f))))
+            foreach (JsonObject f in ReadObjects(previous, "open").Where(f => !openNow.Contains(RuleId(f))))
             {
                 resolved.Add((f, 0));   // closed cleanly: no longer there at all
             }
 
-            foreach (JsonObject seen in Array(previous, "resolved"))
+            foreach (JsonObject seen in ReadObjects(previous, "resolved"))
             {
                 // A previous resolution is carried forward unless the finding is open again
                 // or already listed above.
@@ -92,7 +92,7 @@ public sealed class AuditHistory
                     ["score"] = score,
                     ["at"] = DateTimeOffset.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
                     // Clones, not the caller's nodes: JsonNode has a single parent.
-                    ["open"] = new JsonArray([.. open.Select(f => (JsonNode)f.DeepClone())]),
+                    ["open"] = new JsonArray([.. open.Select(f => f.DeepClone())]),
                     ["resolved"] = new JsonArray([.. resolved.Select(x =>
                         (JsonNode)new JsonObject { ["finding"] = x.Finding.DeepClone(), ["audits"] = x.Audits })]),
                 };
@@ -118,17 +118,17 @@ public sealed class AuditHistory
             {
                 // Cloned because the finding may still belong to the list just written into the
                 // history tree.
-                var out_ = (JsonObject)x.Finding.DeepClone();
-                out_["status"] = "resolved";
-                out_.Remove("fixable");   // you cannot fix last week's problem — fix this week's
+                var finding = (JsonObject)x.Finding.DeepClone();
+                finding["status"] = "resolved";
+                finding.Remove("fixable");   // you cannot fix last week's problem — fix this week's
                 // Audits, never days: "3 days ago" would be a false claim about the scanner's cadence.
-                out_["resolvedNote"] = x.Audits switch
+                finding["resolvedNote"] = x.Audits switch
                 {
                     0 => "Resolved since the last audit",
                     1 => "Resolved last audit",
                     _ => $"Resolved {x.Audits} audits ago",
                 };
-                return out_;
+                return finding;
             })];
 
             return new Comparison(previousScore, result, changed);
@@ -181,7 +181,7 @@ public sealed class AuditHistory
     /// <summary>
     /// Clones, so the returned findings can be reattached to a new tree without a parent conflict.
     /// </summary>
-    private static List<JsonObject> Array(JsonObject? entry, string name) =>
+    private static List<JsonObject> ReadObjects(JsonObject? entry, string name) =>
         entry?[name] is not JsonArray array
             ? []
             : [.. array.OfType<JsonObject>().Select(o => (JsonObject)o.DeepClone())];

@@ -17,14 +17,14 @@ public sealed class LiveAudits {
     private static readonly (string Model, double Nm)[] Torque = [("R5", 5.5)];
 
     private static readonly JsonSerializerOptions ContractJson = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
-    private readonly Func<FfbDoctor.Core.Games.GameId, SettingsSnapshot> takeSnapshot;
+    private readonly Func<GameId, SettingsSnapshot> takeSnapshot;
     private readonly RuleSet rules;
     private readonly AuditHistory history;
     private readonly JsonArray layers;
     private readonly IReadOnlyDictionary<string, IReadOnlySet<string>> _overlaps;
 
     public LiveAudits(
-        Func<FfbDoctor.Core.Games.GameId, SettingsSnapshot> takeSnapshot,
+        Func<GameId, SettingsSnapshot> takeSnapshot,
         RuleSet rules,
         AuditHistory history,
         JsonArray layers) {
@@ -45,7 +45,7 @@ public sealed class LiveAudits {
         // An overlap with a setting that was not read is not an interaction anyone can act on.
         // Only names the view will draw are offered.
         HashSet<string> present = snapshot.Settings.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
-        JsonArray pitHouseSettings = new(snapshot.Settings.Select(s => (JsonNode)new JsonObject {
+        JsonArray settings = new(snapshot.Settings.Select(s => (JsonNode)new JsonObject {
             ["id"] = s.Id,
             ["layer"] = LayerId(s.Layer),
             ["name"] = s.Name,
@@ -78,7 +78,7 @@ public sealed class LiveAudits {
 
         // Findings are cloned because the originals were handed to the history comparison;
         // resolved findings from earlier checks are appended after the open ones.
-        JsonArray findingsWithResolved = new([.. findings.Select(f => (JsonNode)f.DeepClone()), .. comparison.Resolved.Select(f => (JsonNode)f)]);
+        JsonArray findingsWithResolved = new([.. findings.Select(f => f.DeepClone()), .. comparison.Resolved.Select(f => (JsonNode)f)]);
 
         return new JsonObject {
             ["id"] = $"live-{game}-{snapshot.TakenAt.ToUnixTimeSeconds()}",
@@ -100,7 +100,7 @@ public sealed class LiveAudits {
             ["previousScore"] = comparison.PreviousScore,
             ["layers"] = layers.DeepClone(),
             ["layerStatus"] = LayerStatus(snapshot, audit),
-            ["settings"] = pitHouseSettings,
+            ["settings"] = settings,
             ["findings"] = findingsWithResolved,
             ["gains"] = Gains(snapshot),
             ["gaps"] = new JsonArray(snapshot.NotRead.Select(n => n.What + ": " + n.Reason)

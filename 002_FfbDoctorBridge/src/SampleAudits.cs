@@ -57,9 +57,9 @@ public sealed class SampleAudits
 
         // Each layer reports its worst open finding: a critical is never overwritten.
         var layerStatus = new JsonObject();
-        foreach (JsonNode? id in layers)
+        foreach (JsonNode? layer in layers)
         {
-            string layerId = id!["id"]!.GetValue<string>();
+            string layerId = layer!["id"]!.GetValue<string>();
             // Every layer starts unread or clear; unread layers can still be raised by a severe
             // finding below.
             layerStatus[layerId] = unread.Contains(layerId) ? "unread" : "clear";

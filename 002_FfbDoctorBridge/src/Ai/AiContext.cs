@@ -72,11 +72,11 @@ public static partial class AiContext
         return text.Length <= max ? text : string.Concat(text.AsSpan(0, max - 1), "…");
     }
 
-    private static JsonObject TrimAudit(JsonObject a)
+    private static JsonObject TrimAudit(JsonObject audit)
     {
         var result = new JsonObject();
 
-        if (a["game"] is JsonObject game)
+        if (audit["game"] is JsonObject game)
         {
             result["game"] = Compact(new JsonObject
             {
@@ -85,7 +85,7 @@ public static partial class AiContext
                 ["build"] = Clean(game["build"], ShortText),
             });
         }
-        if (a["base"] is JsonObject wheel)
+        if (audit["base"] is JsonObject wheel)
         {
             result["base"] = Compact(new JsonObject
             {
@@ -95,9 +95,9 @@ public static partial class AiContext
             });
         }
         // A missing or non-string preset becomes null here and is removed by Compact below.
-        result["pitHousePreset"] = Clean(a["pitHousePreset"], ShortText);
+        result["pitHousePreset"] = Clean(audit["pitHousePreset"], ShortText);
 
-        result["settings"] = Objects(a["settings"], Settings, s => new JsonObject
+        result["settings"] = Objects(audit["settings"], Settings, s => new JsonObject
         {
             ["id"] = Clean(s["id"], ShortText),
             ["name"] = Clean(s["name"], ShortText),
@@ -106,7 +106,7 @@ public static partial class AiContext
             ["source"] = Clean(s["source"], Text),
         });
 
-        result["findings"] = Objects(a["findings"], Findings, f => new JsonObject
+        result["findings"] = Objects(audit["findings"], Findings, f => new JsonObject
         {
             ["ruleId"] = Clean(f["ruleId"], ShortText),
             ["title"] = Clean(f["title"], Text),
@@ -124,7 +124,7 @@ public static partial class AiContext
             ["status"] = OneOf(f["status"], Statuses),
         });
 
-        result["gains"] = Objects(a["gains"], Gains, g => new JsonObject
+        result["gains"] = Objects(audit["gains"], Gains, g => new JsonObject
         {
             ["id"] = Clean(g["id"], ShortText),
             ["name"] = Clean(g["name"], ShortText),
@@ -133,41 +133,41 @@ public static partial class AiContext
             ["source"] = Clean(g["source"], Text),
         });
 
-        result["gaps"] = Strings(a["gaps"], Gaps, n => Clean(n, Text));
+        result["gaps"] = Strings(audit["gaps"], Gaps, n => Clean(n, Text));
 
         return Compact(result);
     }
 
-    private static JsonObject TrimSession(JsonObject s)
+    private static JsonObject TrimSession(JsonObject session)
     {
         // Array fields are always present, possibly empty; Compact only removes nulls.
         var result = new JsonObject
         {
-            ["game"] = OneOf(s["game"], Games),
-            ["car"] = Clean(s["car"], ShortText),
-            ["track"] = Clean(s["track"], ShortText),
-            ["drivingMinutes"] = Number(s["drivingMinutes"]),
-            ["clippingPct"] = Number(s["clippingPct"]),
-            ["peak"] = Number(s["peak"]),
-            ["histogram"] = Numbers(s["histogram"], Histogram),
-            ["speedBands"] = Objects(s["speedBands"], Bands, b => new JsonObject
+            ["game"] = OneOf(session["game"], Games),
+            ["car"] = Clean(session["car"], ShortText),
+            ["track"] = Clean(session["track"], ShortText),
+            ["drivingMinutes"] = Number(session["drivingMinutes"]),
+            ["clippingPct"] = Number(session["clippingPct"]),
+            ["peak"] = Number(session["peak"]),
+            ["histogram"] = Numbers(session["histogram"], Histogram),
+            ["speedBands"] = Objects(session["speedBands"], Bands, b => new JsonObject
             {
                 ["fromKmh"] = Number(b["fromKmh"]),
                 ["toKmh"] = Number(b["toKmh"]),
                 ["seconds"] = Number(b["seconds"]),
                 ["clippingPct"] = Number(b["clippingPct"]),
             }),
-            ["perMinute"] = Numbers(s["perMinute"], PerMinute),
-            ["gainsAtStart"] = Objects(s["gainsAtStart"], GainsAtStart, g => new JsonObject
+            ["perMinute"] = Numbers(session["perMinute"], PerMinute),
+            ["gainsAtStart"] = Objects(session["gainsAtStart"], GainsAtStart, g => new JsonObject
             {
                 ["settingId"] = Clean(g["settingId"], ShortText),
                 ["name"] = Clean(g["name"], ShortText),
                 ["value"] = Clean(g["value"], ShortText),
             }),
-            ["notes"] = Strings(s["notes"], Notes, n => Clean(n, Text)),
+            ["notes"] = Strings(session["notes"], Notes, n => Clean(n, Text)),
         };
 
-        if (s["suggestion"] is JsonObject suggestion)
+        if (session["suggestion"] is JsonObject suggestion)
         {
             result["suggestion"] = Compact(new JsonObject
             {

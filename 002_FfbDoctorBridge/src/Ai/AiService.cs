@@ -107,14 +107,14 @@ public sealed class AiService
 
             lock (_gate)
             {
-                Stored now = Current();
+                Stored current = Current();
                 state = new AiState(
-                    signedIn, now.Consent, now.UsedThisMonth, now.MonthlyLimit, now.Resting,
+                    signedIn, current.Consent, current.UsedThisMonth, current.MonthlyLimit, current.Resting,
                     signedIn ? _message : "Sign in to use AI answers.");
 
                 // Timeout.InfiniteTimeSpan as refreshEvery turns off the automatic refresh.
                 // Without a token or consent the getter returns without any network call.
-                if (!signedIn || !now.Consent || _refreshEvery == Timeout.InfiniteTimeSpan)
+                if (!signedIn || !current.Consent || _refreshEvery == Timeout.InfiniteTimeSpan)
                 {
                     return state;
                 }
@@ -184,9 +184,8 @@ public sealed class AiService
             using HttpRequestMessage request = new(HttpMethod.Get, new Uri(_site, "account/ai"));
             request.Headers.TryAddWithoutValidation("X-Device-Token", _deviceToken());
 
-            HttpClient http = _http();
             using HttpResponseMessage response =
-                await http.SendAsync(request, ct).ConfigureAwait(false);
+                await _http().SendAsync(request, ct).ConfigureAwait(false);
 
             JsonObject? body = await ReadBody(response, ct).ConfigureAwait(false);
 
@@ -283,16 +282,16 @@ public sealed class AiService
         if (response.IsSuccessStatusCode && result is not null)
         {
             string text = Str(result["answer"]) ?? string.Empty;
-            IReadOnlyList<string> issues = (result["issuesOrdered"] as JsonArray is { } list
+            IReadOnlyList<string> issues = result["issuesOrdered"] as JsonArray is { } list
                 ? list.Select(Str).OfType<string>().ToArray()
-                : []) ?? [];
+                : [];
             // Only a source of exactly "local" counts as Local; a missing or different source
             // counts as Online.
-            bool ran = result["source"] as JsonValue is { } sourceValue
+            bool isLocal = result["source"] as JsonValue is { } sourceValue
                 && sourceValue.TryGetValue(out string? source)
                 && source == "local";
 
-            return new AiAnswer(text, issues, ran ? AiSource.Local : AiSource.Online, used, false, note);
+            return new AiAnswer(text, issues, isLocal ? AiSource.Local : AiSource.Online, used, false, note);
         }
 
         return new AiAnswer(string.Empty, [], AiSource.Unavailable, used, false,

@@ -59,9 +59,8 @@ public static class SessionGains
               advice.Factor, Suggested: null, advice.TargetClippingPct, advice.Note);
         }
 
-        var value = own.Number!.Value;
         // For example a 80 % gain with factor 0.85 gives "68 %".
-        return new(own.Id, own.Name, own.Display, advice.Factor, Format(value * advice.Factor, own.Unit),
+        return new(own.Id, own.Name, own.Display, advice.Factor, Format(number * advice.Factor, own.Unit),
           advice.TargetClippingPct, advice.Note);
     }
 

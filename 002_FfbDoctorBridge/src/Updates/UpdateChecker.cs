@@ -11,7 +11,7 @@ namespace FfbDoctor.Bridge.Updates;
 /// This installs nothing: it downloads <c>version.json</c>, reads the version on offer, and only
 /// then puts anything in front of the user.
 /// </remarks>
-public sealed partial class UpdateChecker : IDisposable
+public sealed class UpdateChecker : IDisposable
 {
     // HTTPS to the site the downloads live on.
     public static Uri ManifestUrl { get; } = new("https://downloads.example/version.json");

@@ -142,7 +142,7 @@ public sealed class UsageReporter : IAsyncDisposable
         }
     }
 
-    private void EnqueueLocked(string name, Dictionary<string, object> p)
+    private void EnqueueLocked(string name, Dictionary<string, object> parameters)
     {
         DateTimeOffset now = _time.GetUtcNow();
         // _session == 0 means no event has happened since construction. The new session id is the
@@ -159,12 +159,12 @@ public sealed class UsageReporter : IAsyncDisposable
         _last = now;
 
         // GA4 ignores events with no engagement time, so every event carries one, and its session.
-        p["engagement_time_msec"] = msec;
-        p["session_id"] = _session;
+        parameters["engagement_time_msec"] = msec;
+        parameters["session_id"] = _session;
 
         // A full queue drops new events silently. Track still returns true for them.
         if (_queue.Count < MaxQueue)
-            _queue.Add(new Queued(_session, name, p));
+            _queue.Add(new Queued(_session, name, parameters));
     }
 
     internal static Dictionary<string, object>? ParseParams(JsonObject? parameters)
