@@ -7,15 +7,15 @@ using FfbDoctor.Core.Rules;
 namespace FfbDoctor.Bridge.Fixes;
 
 /// <summary>Makes the values that a found fact was read from, puts the old values back, and
-/// says what has been made (TS197).</summary>
+/// says what has been made.</summary>
 /// <remarks>
-/// The rule names the files and the values (TS182): this does no guessing, and it writes nothing
+/// The rule names the files and the values: this does no guessing, and it writes nothing
 /// until Apply is called, which the UI does only after the preview.
 ///
 /// A fix is backed up before it is written, kept under the program's folder with the list of what
 /// was changed and what each value was. Undo puts exactly the old values back, and goes only as far
-/// as the files: a value the game has already saved again is not written over (TS185, TS193).
-/// Sequential, one lock held through check, backup and write (TS187).
+/// as the files: a value the game has already saved again is not written over.
+/// Sequential, one lock held through check, backup and write.
 /// </remarks>
 public sealed class FixService
 {
@@ -40,7 +40,7 @@ public sealed class FixService
     private readonly string _userProfile;
     private readonly Action<string> _checkWrite;
 
-    /// <summary>The notice the fixes-list file left behind, when one was sent aside (TS194).</summary>
+    /// <summary>The notice the fixes-list file left behind, when one was sent aside.</summary>
     private string? _storeNotice;
 
     /// <summary>Makes the fix service. <paramref name="audit"/> re-reads one game, <paramref name="rules"/> says what a fix does, <paramref name="folder"/> holds the list of applied fixes and the backups.</summary>
@@ -66,14 +66,14 @@ public sealed class FixService
 
     private readonly object _lock = new();
 
-    /// <summary>Shows what a fix would change before anything is trusted (TS182).</summary>
+    /// <summary>Shows what a fix would change before anything is trusted.</summary>
     public FixPlan Preview(string game, string findingId)
     {
         lock (_lock)
             return Plan(game, findingId).Plan;
     }
 
-    /// <summary>Makes the proposed values and keeps the old ones first. <paramref name="game"/> is the game key, <paramref name="findingId"/> is the finding the fix belongs to (TS182).</summary>
+    /// <summary>Makes the proposed values and keeps the old ones first. <paramref name="game"/> is the game key, <paramref name="findingId"/> is the finding the fix belongs to.</summary>
     public FixRecord Apply(string game, string findingId)
     {
         lock (_lock)
@@ -116,26 +116,26 @@ public sealed class FixService
                 var applied = new FixRecord(id, game, plan.FindingId, plan.RuleId, plan.Title,
                     now.ToString("O", System.Globalization.CultureInfo.InvariantCulture), plan.Changes, null, null);
                 // the new fix goes to the top and the oldest past the cap are taken off first, so
-                // the backups still on disk are the same set the list keeps (TS194)
+                // the backups still on disk are the same set the list keeps
                 store.Insert(0, new StoredFix(applied, done));
                 Save(store);
                 return applied;
             }
-            catch (Exception wrote) when (wrote is IOException or UnauthorizedAccessException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
-                // what went to disk goes back (TS185); what could not be put back is said plainly
-                // beside the backups already on disk (TS190)
+                // what went to disk goes back; what could not be put back is said plainly
+                // beside the backups already on disk
                 var stuck = written.Where(w => !TryRestore(w.Path, w.Bytes)).Select(w => Path.GetFileName(w.Path)).ToList();
                 if (stuck.Count > 0)
-                    throw new BridgeException($"The fix could not be written ({wrote.Message}), and {string.Join(" and ", stuck)} could not be put back. " +
+                    throw new BridgeException($"The fix could not be written ({e.Message}), and {string.Join(" and ", stuck)} could not be put back. " +
                         $"The old files are in {folder}.");
                 TryDeleteFolder(folder);
-                throw new BridgeException("The fix could not be written (" + wrote.Message + "). Every file is back as it was.");
+                throw new BridgeException("The fix could not be written (" + e.Message + "). Every file is back as it was.");
             }
         }
     }
 
-    /// <summary>Makes sure each edit changes a setting the named rule names from what it is now to what the rule says otherwise (TS187).</summary>
+    /// <summary>Makes sure each edit changes a setting the named rule names from what it is now to what the rule says otherwise.</summary>
     private static void CheckPlan(Rule rule, IReadOnlyList<FixChange> changes)
     {
         foreach (var change in changes)
@@ -149,7 +149,7 @@ public sealed class FixService
         }
     }
 
-    /// <summary>Puts the values back, refusing where the files are not what the fix left (TS186).</summary>
+    /// <summary>Puts the values back, refusing where the files are not what the fix left.</summary>
     public FixRecord Undo(string id)
     {
         lock (_lock)
@@ -177,13 +177,13 @@ public sealed class FixService
                     AtomicFile.Write(path, bytes);
                 }
             }
-            catch (Exception wrote) when (wrote is IOException or UnauthorizedAccessException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 // what went back is put back the way it was; what could not be is said plainly
                 var stuck = overwritten.Where(w => !TryRestore(w.Path, w.Bytes)).Select(w => Path.GetFileName(w.Path)).ToList();
                 if (stuck.Count > 0)
-                    throw new BridgeException($"Undo could not write the files ({wrote.Message}), and {string.Join(" and ", stuck)} could not be put back.");
-                throw new BridgeException("Undo could not write the files (" + wrote.Message +
+                    throw new BridgeException($"Undo could not write the files ({e.Message}), and {string.Join(" and ", stuck)} could not be put back.");
+                throw new BridgeException("Undo could not write the files (" + e.Message +
                     "). They are as they were before you pressed undo.");
             }
             var undone = stored.Record with { UndoneAt = _time.GetUtcNow().ToString("O", System.Globalization.CultureInfo.InvariantCulture), UndoBlockedBy = null };
@@ -193,7 +193,7 @@ public sealed class FixService
         }
     }
 
-    /// <summary>The fixes made here, newest first, with whether each could still be undone (TS185).</summary>
+    /// <summary>The fixes made here, newest first, with whether each could still be undone.</summary>
     public IReadOnlyList<FixRecord> List()
     {
         lock (_lock)
@@ -213,7 +213,7 @@ public sealed class FixService
         var result = _audit(info.Key);
         var finding = result.Findings.FirstOrDefault(f => f.Id == findingId)
             ?? throw new BridgeException("That finding is not in this audit any more. Run the audit again.");
-        // the rule, and each setting it reads back for this game, is the fact and its target (TS182)
+        // the rule, and each setting it reads back for this game, is the fact and its target
         var rule = _rules.Rules.FirstOrDefault(r => r.Id == finding.RuleId);
         var targets = rule != null
             ? FixTargets.Resolve(rule, result.Snapshot)
@@ -221,7 +221,7 @@ public sealed class FixService
         if (rule == null || targets.Count == 0)
             throw new BridgeException("FFB Doctor cannot make this fix itself. The fix text says what to change.");
         var edits = new List<Edit>();
-        var hand = new List<string>();
+        var readOnlyFiles = new List<string>();
         foreach (var (action, setting) in targets)
         {
             var file = setting.Source.Location;
@@ -245,24 +245,24 @@ public sealed class FixService
                 change = new FixChange(setting.Id, setting.Name, file, section, setting.Source.Key, was, action.Set);
             }
             edits.Add(new Edit(change));
-            if (File.GetAttributes(path).HasFlag(FileAttributes.ReadOnly) && !hand.Contains(file, StringComparer.OrdinalIgnoreCase))
-                hand.Add(file);
+            if (File.GetAttributes(path).HasFlag(FileAttributes.ReadOnly) && !readOnlyFiles.Contains(file, StringComparer.OrdinalIgnoreCase))
+                readOnlyFiles.Add(file);
         }
         var changes = edits.Select(e => e.Change).ToList();
-        var blocked = BlockedBy(info!.Key, changes.Select(c => c.File));
+        var blocked = BlockedBy(info.Key, changes.Select(c => c.File));
         blocked ??= changes.Select(c => c.File).Distinct(StringComparer.OrdinalIgnoreCase)
             .Select(f => WriteBlocked(Expand(f))).FirstOrDefault(b => b != null)
             // a list that could not be read is kept by name with a fresh one started, or left
-            // untouched, so writing through it now would bury it in silence (TS194)
+            // untouched, so writing through it now would bury it in silence
             ?? StoreBlocked();
-        // the notice is shown once: this plan carries it, and the next check goes ahead (TS194)
+        // the notice is shown once: this plan carries it, and the next check goes ahead
         if (blocked != null && blocked == _storeNotice) _storeNotice = null;
-        var plan = new FixPlan(finding.Id, finding.RuleId, finding.Title, changes, blocked, hand);
+        var plan = new FixPlan(finding.Id, finding.RuleId, finding.Title, changes, blocked, readOnlyFiles);
         return (plan, edits, rule);
     }
 
     /// <summary>Throws when the file could not be written right now: a program holding it open or
-    /// the permissions Windows set say no before the fix starts (TS182).</summary>
+    /// the permissions Windows set say no before the fix starts.</summary>
     public static void CheckWrite(string path)
     {
         ArgumentNullException.ThrowIfNull(path);
@@ -271,13 +271,13 @@ public sealed class FixService
             using var check = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
         }
         // A file the user has marked read-only is not opened for writing; its folder is tried with
-        // a file made and taken off at once (TS197)
+        // a file made and taken off at once
         using var probe = new FileStream(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!,
             ".ffbdoctor-" + Guid.NewGuid().ToString("N") + ".tmp"),
             FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
     }
 
-    /// <summary>Why the file could not be changed right now, as words for someone who never opened an ini; null when it can (TS196, TS197).</summary>
+    /// <summary>Why the file could not be changed right now, as words for someone who never opened an ini; null when it can.</summary>
     private string? WriteBlocked(string path)
     {
         var name = Path.GetFileName(path);
@@ -290,7 +290,6 @@ public sealed class FixService
         {
             // Windows keeps some folders away from writing even for this person, so there is no
             // change to make from here; the way round is the ini by hand, which the fix text names
-            // (TS197)
             return $"Windows does not let FFB Doctor change {name} where it is " +
                 $"({Path.GetDirectoryName(new PathRedactor(_userProfile).Redact(path))}). " +
                 "Make this change by hand: the fix text says how.";
@@ -316,7 +315,7 @@ public sealed class FixService
         return _storeNotice;
     }
 
-    /// <summary>Why these files cannot be changed right now, as words for someone who never opened an ini; null when they can. Nothing is written until this returns null (TS189).</summary>
+    /// <summary>Why these files cannot be changed right now, as words for someone who never opened an ini; null when they can. Nothing is written until this returns null.</summary>
     private string? BlockedBy(string game, IEnumerable<string> files)
     {
         var info = KnownGames.All.FirstOrDefault(g => g.Key == game);
@@ -351,7 +350,7 @@ public sealed class FixService
                 continue;
             }
             // the game, or another tool, has saved the file after the fix: only the lines the fix
-            // wrote are put back, when the file still holds what the fix wrote there (TS193)
+            // wrote are put back, when the file still holds what the fix wrote there
             var changes = stored.Record.Changes.Where(c => string.Equals(c.File, file.File, StringComparison.OrdinalIgnoreCase)).ToList();
             var editor = IniEditor.FromBytes(current);
             var old = IniEditor.FromBytes(original);
@@ -440,7 +439,7 @@ public sealed class FixService
         {
             if (!forWrite) return new List<StoredFix>();
             // the one file that tracks what was changed cannot be read, so this fix writes nothing
-            // and the file is where it always was (TS194)
+            // and the file is where it always was
             throw new BridgeException("The list of earlier fixes (" + "fixes.json" + ") could not be opened (" + blocked.Message + "). Nothing was changed; try again.");
         }
         try
@@ -453,7 +452,7 @@ public sealed class FixService
         catch (JsonException)
         {
             // not a list any more (hand-edited, or written by something else): left beside the
-            // file under its own name and its backups left where they are (TS194), then a fresh
+            // file under its own name and its backups left where they are, then a fresh
             // list is started here
             var sent = StorePath + ".bad-" + _time.GetUtcNow().ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
             try
@@ -462,7 +461,7 @@ public sealed class FixService
             }
             catch (Exception blocked) when (blocked is IOException or UnauthorizedAccessException)
             {
-                // nothing was read out: the fix refuses to change anything (TS196)
+                // nothing was read out: the fix refuses to change anything
                 if (!forWrite) return new List<StoredFix>();
                 throw new BridgeException("The list of earlier fixes (" + "fixes.json" + ") could not be read, nor moved aside (" + blocked.Message + "). Nothing was changed.");
             }
@@ -475,7 +474,7 @@ public sealed class FixService
     private void Save(List<StoredFix> fixes)
     {
         // when the list goes past the cap, the oldest are taken off beside it: the backups named
-        // in the list are never left without their list, and never kept past that either (TS194)
+        // in the list are never left without their list, and never kept past that either
         foreach (var old in fixes.Skip(Keep))
             TryDeleteFolder(Path.Combine(_folder, "fix-backups", old.Record.Id));
         Directory.CreateDirectory(_folder);

@@ -8,13 +8,13 @@ using System.Text.Json;
 namespace FfbDoctor.Bridge.Sessions;
 
 /// <summary>
-/// Records a drive, and keeps it as a small jsond + the raw zip.
+/// Records a drive, and keeps it as a small JSON file + the raw zip.
 /// </summary>
 public sealed class SessionService
 {
     /// <summary>The most drives to keep.</summary>
     public const int Keep = 30;
-    /// <summary>Why a drive has a jsond but no zip.</summary>
+    /// <summary>Why a drive has a JSON file but no zip.</summary>
     public const string RawRemovedNote = "The raw recording of this drive was removed to save space; the measurements stay.";
     public const string RawNotSavedNote = "The raw recording of this drive could not be saved; the measurements stay.";
 
@@ -136,14 +136,13 @@ public sealed class SessionService
         }
     }
 
-    /// <summary>The drives on disk, newest first; a jsond that no longer reads is left on disk and skipped.</summary>
+    /// <summary>The drives on disk, newest first; a JSON file that no longer reads is left on disk and skipped.</summary>
     public IReadOnlyList<RecordedSession> List()
     {
         if (!Directory.Exists(_folder)) return Array.Empty<RecordedSession>();
         // Only *.json files are read; an unreadable one turns into null and is dropped by OfType.
-        var sessions = Directory.EnumerateFiles(_folder, "*.json").Select(Read).OfType<RecordedSession>()
+        return Directory.EnumerateFiles(_folder, "*.json").Select(Read).OfType<RecordedSession>()
             .OrderByDescending(s => s.StartedAt, StringComparer.Ordinal).ToList();
-        return [.. sessions];
     }
 
     public RecordedSession? Get(string id) => ValidId(id) && File.Exists(JsonPath(id)) ? Read(JsonPath(id)) : null;
@@ -181,8 +180,8 @@ public sealed class SessionService
         var speedBands = new List<SpeedBand>();
         speedBands.AddRange(metrics.SpeedBands.Select(b => new SpeedBand(b.FromKmh, b.ToKmh, b.Seconds, b.ClippingPct)));
         var suggestion = SessionGains.Suggest(game, GainAdvisor.Advise(metrics), gains);
-        var at = new List<GainAtStart>();
-        at.AddRange(gains.Select(s => new GainAtStart(s.Id, s.Name, s.Display)));
+        var gainsAtStart = new List<GainAtStart>();
+        gainsAtStart.AddRange(gains.Select(s => new GainAtStart(s.Id, s.Name, s.Display)));
         return new RecordedSession(
             id,
             game,
@@ -196,7 +195,7 @@ public sealed class SessionService
             [.. speedBands],
             metrics.PerMinute,
             suggestion,
-            [.. at],
+            [.. gainsAtStart],
             metrics.Notes);
     }
 
@@ -233,11 +232,11 @@ public sealed class SessionService
     /// </summary>
     private string NewId(string game)
     {
-        // Local time makes the id, while StartedAt in the jsond is UTC; sorting uses StartedAt,
+        // Local time makes the id, while StartedAt in the JSON file is UTC; sorting uses StartedAt,
         // not the id.
         var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + game;
         var candidate = stamp;
-        // Any of the jsond, the zip or the scratch folder holds the name, so a drive still
+        // Any of the JSON file, the zip or the scratch folder holds the name, so a drive still
         // recording in the same second gets "-2", then "-3".
         for (var n = 2; Path.Exists(JsonPath(candidate)) || Path.Exists(ZipPath(candidate)) || Path.Exists(Path.Combine(_folder, candidate + ".parts")); n++)
             candidate = $"{stamp}-{n}";
@@ -267,18 +266,18 @@ public sealed class SessionService
                 // total. With the 1 GiB default and five 300 MB zips, the second and third stay
                 // and the fourth goes.
                 if (i < KeepRaw && rawSoFar <= MaxRawBytes) continue;
-                // Forgetting the recording must not forget the measurements: the jsond says why it went.
+                // Forgetting the recording must not forget the measurements: the JSON file says why it went.
                 raw.Delete();
                 // The note is added once; a second prune of the same drive finds it already there
-                // and leaves the jsond alone.
+                // and leaves the JSON file alone.
                 if (!session.Notes.Contains(RawRemovedNote, StringComparer.Ordinal))
                 {
                     var path = JsonPath(session.Id);
-                    var note = session with
+                    var updated = session with
                     {
                         Notes = [.. session.Notes, RawRemovedNote],
                     };
-                    File.WriteAllText(path, JsonSerializer.Serialize(note, Json));
+                    File.WriteAllText(path, JsonSerializer.Serialize(updated, Json));
                 }
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* best effort */ }
@@ -335,10 +334,10 @@ public sealed class SessionService
         var when = started.UtcDateTime.ToString("d MMM yyyy", CultureInfo.InvariantCulture);
         var where = $"Recorded drive, {when}";
         // The session's three rows: the clipping, the peak and the driving time.
-        SettingSource session(string key) => new(SourceKind.Session, where, "finalFF", key);
+        SettingSource SessionSource(string key) => new(SourceKind.Session, where, "finalFF", key);
         // For 12.6 minutes of driving in a named car on a named track this reads "Over 12.6 min of
         // driving in Car at Track, 3 Mar 2025."; a missing car or track drops its part.
-        var now2 = $"Over {latest.DrivingMinutes.ToString("0.#", CultureInfo.InvariantCulture)} min of driving" +
+        var note = $"Over {latest.DrivingMinutes.ToString("0.#", CultureInfo.InvariantCulture)} min of driving" +
             (latest.Car is null ? string.Empty : $" in {latest.Car}") +
             (latest.Track is null ? string.Empty : $" at {latest.Track}") + $", {when}.";
         Setting[] added =
@@ -348,21 +347,21 @@ public sealed class SessionService
                 Id = "session.clipping_pct", Layer = ChainLayer.Dynamic, Name = "Time clipped while driving",
                 Value = latest.ClippingPct.ToString("0.##", CultureInfo.InvariantCulture),
                 Number = latest.ClippingPct, Unit = "%",
-                Source = session("|finalFF| >= 0.98"),
-                Note = now2,
+                Source = SessionSource("|finalFF| >= 0.98"),
+                Note = note,
             },
             new()
             {
                 Id = "session.peak", Layer = ChainLayer.Dynamic, Name = "Peak force (1 = the game's maximum)",
                 Value = latest.Peak.ToString("0.###", CultureInfo.InvariantCulture), Number = latest.Peak, Unit = "x",
-                Source = session("max |finalFF|"),
+                Source = SessionSource("max |finalFF|"),
             },
             new()
             {
                 Id = "session.driving_minutes", Layer = ChainLayer.Dynamic, Name = "Driving time measured",
                 Value = latest.DrivingMinutes.ToString("0.#", CultureInfo.InvariantCulture),
                 Number = latest.DrivingMinutes, Unit = "min",
-                Source = session("speed >= 5 km/h"),
+                Source = SessionSource("speed >= 5 km/h"),
             },
         ];
         return snapshot with
